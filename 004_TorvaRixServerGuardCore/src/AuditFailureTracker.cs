@@ -42,3 +42,5 @@ public sealed class AuditFailureTracker
 		}
 	}
 }
+
+public sealed record AuditFailureSummary(int FailureCount, int DistinctAccountCount, IReadOnlyList<string> Accounts, int CorrelatedCount);

@@ -40,6 +40,24 @@ public static partial class ProductVersionStateStore
     }
 
     /// <summary>
+    /// A missing ledger is a fresh install. A ledger that cannot be read falls back to the .bak
+    /// copy of the latest complete save.
+    /// </summary>
+    public static async Task<ProductVersionState> LoadAsync(string? path = null, CancellationToken cancellationToken = default)
+    {
+        path ??= DefaultPath;
+        if (!File.Exists(path) && !File.Exists(path + ".bak")) return Current();
+        try
+        {
+            return await ReadCoreAsync(path, cancellationToken);
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        {
+            return await ReadCoreAsync(path + ".bak", cancellationToken);
+        }
+    }
+
+    /// <summary>
     /// A file containing the JSON literal null throws here instead of returning null.
     /// </summary>
     private static async Task<ProductVersionState> ReadCoreAsync(string path, CancellationToken cancellationToken)

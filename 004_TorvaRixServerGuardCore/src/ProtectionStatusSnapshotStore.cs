@@ -23,7 +23,7 @@ public static class ProtectionStatusSnapshotStore
         var temporary = DefaultPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            await using (var stream = new FileStream(
+            using (var stream = new FileStream(
                 temporary,
                 FileMode.CreateNew,
                 FileAccess.Write,

@@ -173,3 +173,20 @@ public static class ReleaseVersion
         return 0;
     }
 }
+
+#if !NET
+/// <summary>
+/// .NET Framework 4.8 has no ImportFromPem. A P-256 SubjectPublicKeyInfo is 91 bytes ending in the
+/// uncompressed point 04 || X || Y; anything else, private keys included, is refused.
+/// </summary>
+internal static class EcdsaPemImport
+{
+    public static void ImportFromPem(this ECDsa key, string pem)
+    {
+        var der = Convert.FromBase64String(string.Concat(pem.Split('\n').Select(x => x.Trim()).Where(x => !x.StartsWith("-----", StringComparison.Ordinal))));
+        if (der.Length != 91 || der[26] != 4)
+            throw new CryptographicException("P-256 공개키 PEM 형식이 아닙니다.");
+        key.ImportParameters(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = der.Skip(27).Take(32).ToArray(), Y = der.Skip(59).ToArray() } });
+    }
+}
+#endif

@@ -301,8 +301,8 @@ public static partial class TrustedProcessPolicyEvaluator
     private static string NormalizeHex(string? value)
     {
         return (value ?? string.Empty)
-            .Replace(" ", string.Empty, StringComparison.Ordinal)
-            .Replace(":", string.Empty, StringComparison.Ordinal)
+            .Replace(" ", string.Empty)
+            .Replace(":", string.Empty)
             .Trim();
     }
 
@@ -310,6 +310,10 @@ public static partial class TrustedProcessPolicyEvaluator
     /// A rule ID starts with a letter or digit, followed by letters, digits, dots, underscores or
     /// hyphens.
     /// </summary>
+#if NET
     [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9._-]*$")]
     private static partial Regex SafeRuleId();
+#else
+    private static Regex SafeRuleId() => new("^[A-Za-z0-9][A-Za-z0-9._-]*$");
+#endif
 }

@@ -142,7 +142,7 @@ public static class UpdateResultTelemetryStore
             {
                 // FileShare.None makes the lock exclusive across processes. DeleteOnClose removes
                 // the lock file once the action finishes.
-                await using var writeLock = new FileStream(
+                using var writeLock = new FileStream(
                     lockPath,
                     FileMode.OpenOrCreate,
                     FileAccess.ReadWrite,
