@@ -200,8 +200,8 @@ internal sealed class AuditDefenseWorker(ILogger<AuditDefenseWorker> logger, Cen
         var registration = mode == EnforcementMode.Enforce && decision is not null ? await ManagementRegistrationStore.LoadAsync(cancellationToken: ct) : null;
         await central.SendAlertAsync(registration, new AgentSecurityAlert(
             "warning",
-            $"보호 감시 탐지\n서버: {policy.WorkspaceName}\n인터넷 주소: {observation.IpAddress}\n" +
-            $"공격 유형: {attackTypeLabel}\n차단 동작: {(mode == EnforcementMode.Monitor ? "현재 모니터링 모드라 차단하지 않음" : "상태를 확인한 뒤 자동 차단으로 이어집니다")}",
+            $"보호 감시 탐지\n서버: {Environment.MachineName}\n인터넷 주소: {observation.IpAddress}\n" +
+            $"공격 유형: {attackTypeLabel}\n차단 동작: {(mode == EnforcementMode.Audit ? "현재 모니터링 모드라 차단하지 않음" : "상태를 확인한 뒤 자동 차단으로 이어집니다")}",
             $"확인 시각: {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss}\n공격 형식: {(observation.LogonType == "10" ? "원격 데스크톱 비밀번호 추측" : observation.LogonType == "3" ? "네트워크 계정 비밀번호 추측" : observation.Status is "0xc0000064" or "0xc0000072" ? "존재하지 않거나 차단된 계정" : "윈도우 계정 인증 시도")}\n짧은 실패 기록: {summary.FailureCount}회 / 시도된 계정: {summary.Accounts.Count}개\n차단 사유: {(passwordSpray ? "다수 계정에 대한 비밀번호 대입" : "임계값 초과")}"));
     }
 

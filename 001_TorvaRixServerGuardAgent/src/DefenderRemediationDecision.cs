@@ -23,7 +23,7 @@ internal static class DefenderRemediationDecision
         DefenderRemediationState? previous, DateTimeOffset now,
         DateTimeOffset bootStartedAt)
     {
-        if (policy?.Mode != DefenderProtectionMode.EnforceManual
+        if (policy?.Mode != ProtectionManagementMode.Enforce
             || policy.AllowThirdPartyAntivirus || IsCompliant(telemetry, policy)) return false;
         if (previous is null) return true;
         // Boot start times within 5 minutes of each other count as the same boot, which absorbs

@@ -101,7 +101,7 @@ internal sealed class ProtectionStatusWorker(
                 : blocking with { Status = "critical", Summary = "네이티브 IP 차단 규칙 쓰기 자체검사에 실패했습니다.", LastError = Sanitize(blockProbe.Error ?? "알 수 없는 오류") };
         }
 
-        var validatedPolicy = await ValidatedPolicyStore.LoadAsync(ct: ct);
+        var validatedPolicy = await ValidatedPolicyStore.LoadAsync(cancellationToken: ct);
         // Fail closed for Firewall too: an expired policy may not provide Enforce even if
         // the previously valid envelope did.
         var mode = validatedPolicy?.EffectiveMode ?? _fallback.Mode;
@@ -161,7 +161,7 @@ internal sealed class ProtectionStatusWorker(
         // The stored remediation state is a one-shot operation outcome. Once policy is no
         // longer fully enforceable (Off, invalid envelope, or fail-closed expiration), clear
         // that outcome so a later renewed Full policy can retry instead of reporting it forever.
-        if (defenderPolicy?.Mode != DefenderProtectionMode.Full)
+        if (defenderPolicy?.Mode != ProtectionManagementMode.Enforce)
         {
             DefenderRemediationStateStore.Clear();
             remediation = null;
@@ -203,7 +203,7 @@ internal sealed class ProtectionStatusWorker(
 
         IReadOnlyCollection<PendingSecurityAlert> pendingAlerts = [];
         string? outboxError = null;
-        try { pendingAlerts = await SecurityAlertOutbox.LoadAsync(ct: ct); }
+        try { pendingAlerts = await SecurityAlertOutbox.LoadAsync(cancellationToken: ct); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException) { outboxError = Sanitize(ex.Message); }
         var outbox = ProtectionStatusEvaluator.Outbox(pendingAlerts, checkedAt, outboxError);
 
@@ -216,7 +216,7 @@ internal sealed class ProtectionStatusWorker(
         await ProtectionStatusSnapshotStore.SaveAsync(
             ProtectionStatusEvaluator.Combine(checkedAt, audit, blocking, ransomwareState, firewall, outbox, defenderSnapshot, rdp), ct);
 
-        var registration = await ManagementRegistrationStore.LoadAsync(ct: ct);
+        var registration = await ManagementRegistrationStore.LoadAsync(cancellationToken: ct);
         // The restart alert is sent only in the cycle that ran remediation. A stored outcome with
         // RestartRequired therefore does not alert again every minute, though the snapshot stays
         // critical.

@@ -548,7 +548,7 @@ internal sealed class RansomwareProtectionWorker : BackgroundService
             await ManagementRegistrationStore.LoadAsync(cancellationToken: ct);
         if (registration is null) return;
         IReadOnlyList<QuarantineEvidenceOutboxItem> outbox =
-            await QuarantineEvidenceOutboxStore.LoadAsync(cancellationToken: ct);
+            await QuarantineEvidenceOutboxStore.LoadAsync(ct: ct);
         QuarantineEvidenceOutboxItem? item = outbox
             .OrderBy(entry => entry.OccurredAt)
             .FirstOrDefault();
