@@ -16,4 +16,38 @@ public sealed class ProductVersionStateStoreTests
         Assert.Equal(["m1"], state.AppliedMigrations);
         Assert.True(File.Exists(path + ".bak"));
     }
+
+    [Fact]
+    public async Task MissingLedgerIsAFreshInstallAndAnUnreadableOneFallsBackToItsBackup()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "ledger.json");
+        Assert.Equal(ProductVersionStateStore.CurrentStateSchemaVersion, (await ProductVersionStateStore.LoadAsync(path)).StateSchemaVersion);
+        Assert.Empty((await ProductVersionStateStore.LoadAsync(path)).AppliedMigrations);
+
+        await ProductVersionStateStore.SaveAsync(ProductVersionStateStore.Current(["m1"]), path);
+        await File.WriteAllTextAsync(path, "null");
+        Assert.Equal(["m1"], (await ProductVersionStateStore.LoadAsync(path)).AppliedMigrations);
+
+        File.Delete(path);
+        Assert.Equal(["m1"], (await ProductVersionStateStore.LoadAsync(path)).AppliedMigrations);
+    }
+
+    [Fact]
+    public async Task AFailedMigrationIsNotRecordedAndRunsAgain()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "ledger.json");
+        var attempts = 0;
+        (string, Func<CancellationToken, Task>)[] migrations =
+        [
+            ("b-first", _ => Task.CompletedTask),
+            ("a-second", _ => ++attempts == 1 ? throw new IOException("locked") : Task.CompletedTask)
+        ];
+
+        await Assert.ThrowsAsync<IOException>(() => ProductVersionStateStore.ApplyAsync(migrations, path));
+        Assert.Equal(["b-first"], (await ProductVersionStateStore.LoadAsync(path)).AppliedMigrations);
+
+        var state = await ProductVersionStateStore.ApplyAsync(migrations, path);
+        Assert.Equal(2, attempts);
+        Assert.Equal(["a-second", "b-first"], state.AppliedMigrations);
+    }
 }
