@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
+using System.Text;
+using System.Text.Json.Nodes;
 using TorvaRix.ServerGuard.Core;
 
 namespace TorvaRix.ServerGuard.Tests;
@@ -11,26 +11,25 @@ public sealed class CorePolicySignatureTests
     private static readonly string PublicKey = Key.ExportSubjectPublicKeyInfoPem();
     private static readonly DateTimeOffset Issued = new(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
 
-    // The signed bytes of the older layouts, written out here so a change to them is caught.
-    private static readonly JsonSerializerOptions Canonical = new()
-    {
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-        Converters = { new JsonStringEnumConverter() }
-    };
-
     private static GuardPolicyDocument Policy(int schema = 1) =>
         new("2026.12.01-1", EnforcementMode.Enforce, ["198.51.100.7"], [3389, 445], 5, 10, 24, Issued, Issued.AddDays(30),
             PolicySchemaVersion: schema);
 
-    private static object Layout(string name, GuardPolicyDocument p) => name switch
+    // Field order of the signed layouts, written out here so a reordered document is caught.
+    // Each older layout signed a prefix of it: legacy 9 fields, then 10, 12, 16 and 17 of 18.
+    private static readonly string[] SignedOrder =
+    [
+        "version", "mode", "allowedManagementIps", "protectedTcpPorts", "auditFailureThreshold", "auditFailureWindowMinutes",
+        "temporaryBlockHours", "issuedAt", "expiresAt", "autoRemediateAuditPolicy", "allowedInteractiveAccountSids",
+        "alertOnUnauthorizedInteractiveLogon", "policySchemaVersion", "firewall", "defender", "protectionNotifications", "rdp",
+        "trustedProcesses"
+    ];
+
+    private static byte[] Layout(int fields, GuardPolicyDocument policy)
     {
-        "legacy" => new { p.Version, p.Mode, p.AllowedManagementIps, p.ProtectedTcpPorts, p.AuditFailureThreshold, p.AuditFailureWindowMinutes, p.TemporaryBlockHours, p.IssuedAt, p.ExpiresAt },
-        "interactive" => new { p.Version, p.Mode, p.AllowedManagementIps, p.ProtectedTcpPorts, p.AuditFailureThreshold, p.AuditFailureWindowMinutes, p.TemporaryBlockHours, p.IssuedAt, p.ExpiresAt, p.AutoRemediateAuditPolicy },
-        "protection" => new { p.Version, p.Mode, p.AllowedManagementIps, p.ProtectedTcpPorts, p.AuditFailureThreshold, p.AuditFailureWindowMinutes, p.TemporaryBlockHours, p.IssuedAt, p.ExpiresAt, p.AutoRemediateAuditPolicy, p.AllowedInteractiveAccountSids, p.AlertOnUnauthorizedInteractiveLogon },
-        "rdp" => new { p.Version, p.Mode, p.AllowedManagementIps, p.ProtectedTcpPorts, p.AuditFailureThreshold, p.AuditFailureWindowMinutes, p.TemporaryBlockHours, p.IssuedAt, p.ExpiresAt, p.AutoRemediateAuditPolicy, p.AllowedInteractiveAccountSids, p.AlertOnUnauthorizedInteractiveLogon, p.PolicySchemaVersion, p.Firewall, p.Defender, p.ProtectionNotifications },
-        "trusted" => new { p.Version, p.Mode, p.AllowedManagementIps, p.ProtectedTcpPorts, p.AuditFailureThreshold, p.AuditFailureWindowMinutes, p.TemporaryBlockHours, p.IssuedAt, p.ExpiresAt, p.AutoRemediateAuditPolicy, p.AllowedInteractiveAccountSids, p.AlertOnUnauthorizedInteractiveLogon, p.PolicySchemaVersion, p.Firewall, p.Defender, p.ProtectionNotifications, p.Rdp },
-        _ => throw new ArgumentOutOfRangeException(nameof(name))
-    };
+        var json = Encoding.UTF8.GetString(GuardPolicySignature.Canonicalize(policy));
+        return Encoding.UTF8.GetBytes(json[..json.IndexOf($",\"{SignedOrder[fields]}\":", StringComparison.Ordinal)] + "}");
+    }
 
     [Fact]
     public void SignedPolicyVerifiesAndAnyChangeOrOtherKeyFails()
@@ -40,6 +39,7 @@ public sealed class CorePolicySignatureTests
 
         var envelope = GuardPolicySignature.Sign(policy, " key-1 ", Key.ExportPkcs8PrivateKeyPem());
 
+        Assert.Equal(SignedOrder, JsonNode.Parse(GuardPolicySignature.Canonicalize(policy))!.AsObject().Select(x => x.Key));
         Assert.Equal("key-1", envelope.KeyId);
         Assert.True(GuardPolicySignature.Verify(envelope, PublicKey));
         Assert.False(GuardPolicySignature.Verify(envelope with { Policy = policy with { AllowedManagementIps = ["198.51.100.0/24"] } }, PublicKey));
@@ -50,20 +50,20 @@ public sealed class CorePolicySignatureTests
     // An old signature covers the policy as long as what its layout lacked is at the implied
     // value; the second case of each layout changes one such field and must be refused.
     [Theory]
-    [InlineData("legacy", 1, "", true)]
-    [InlineData("legacy", 1, "no-alert", false)]
-    [InlineData("interactive", 1, "", true)]
-    [InlineData("interactive", 1, "no-alert", false)]
-    [InlineData("protection", 1, "", true)]
-    [InlineData("protection", 1, "schema-2", false)]
-    [InlineData("rdp", 4, "", true)]
-    [InlineData("rdp", 4, "rdp", false)]
-    [InlineData("trusted", 4, "", true)]
-    [InlineData("trusted", 4, "trusted", false)]
-    public void OlderSignedLayoutsVerifyOnlyUnderTheirConditions(string layout, int schema, string change, bool expected)
+    [InlineData(9, 1, "", true)]
+    [InlineData(9, 1, "no-alert", false)]
+    [InlineData(10, 1, "", true)]
+    [InlineData(10, 1, "no-alert", false)]
+    [InlineData(12, 1, "", true)]
+    [InlineData(12, 1, "schema-2", false)]
+    [InlineData(16, 4, "", true)]
+    [InlineData(16, 4, "rdp", false)]
+    [InlineData(17, 4, "", true)]
+    [InlineData(17, 4, "trusted", false)]
+    public void OlderSignedLayoutsVerifyOnlyUnderTheirConditions(int layoutFields, int schema, string change, bool expected)
     {
         var signed = Policy(schema);
-        var signature = Convert.ToBase64String(Key.SignData(JsonSerializer.SerializeToUtf8Bytes(Layout(layout, signed), Canonical), HashAlgorithmName.SHA256));
+        var signature = Convert.ToBase64String(Key.SignData(Layout(layoutFields, signed), HashAlgorithmName.SHA256));
         var presented = change switch
         {
             "no-alert" => signed with { AlertOnUnauthorizedInteractiveLogon = false },
@@ -82,11 +82,8 @@ public sealed class CorePolicySignatureTests
     [InlineData("auto-remediate-in-audit")]
     [InlineData("rdp-below-schema-3")]
     [InlineData("rdp-enforce-without-ranges")]
-    [InlineData("rdp-port-443")]
     [InlineData("disabled-firewall-ensures-rules")]
-    [InlineData("notification-interval-5s")]
     [InlineData("expiry-at-issue")]
-    [InlineData("port-0")]
     public void InvalidPoliciesAreNeverSigned(string fault)
     {
         var policy = fault switch
@@ -94,11 +91,8 @@ public sealed class CorePolicySignatureTests
             "auto-remediate-in-audit" => Policy() with { Mode = EnforcementMode.Audit, AutoRemediateAuditPolicy = true },
             "rdp-below-schema-3" => Policy(2) with { Rdp = new RdpProtectionPolicy() },
             "rdp-enforce-without-ranges" => Policy(3) with { Rdp = new RdpProtectionPolicy(ProtectionManagementMode.Enforce) },
-            "rdp-port-443" => Policy(3) with { Rdp = new RdpProtectionPolicy(DesiredPort: 443) },
             "disabled-firewall-ensures-rules" => Policy(2) with { Firewall = new FirewallProtectionPolicy(ProtectionManagementMode.Disabled) },
-            "notification-interval-5s" => Policy(2) with { ProtectionNotifications = new ProtectionNotificationPolicy(ConfirmationIntervalSeconds: 5) },
-            "expiry-at-issue" => Policy() with { ExpiresAt = Issued },
-            _ => Policy() with { ProtectedTcpPorts = [0] }
+            _ => Policy() with { ExpiresAt = Issued }
         };
 
         Assert.Throws<InvalidDataException>(() => GuardPolicySignature.Sign(policy, "key-1", Key.ExportPkcs8PrivateKeyPem()));

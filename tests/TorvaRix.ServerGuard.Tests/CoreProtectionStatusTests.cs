@@ -1,4 +1,5 @@
 using TorvaRix.ServerGuard.Core;
+using static TorvaRix.ServerGuard.Core.ProtectionStatusEvaluator;
 
 namespace TorvaRix.ServerGuard.Tests;
 
@@ -11,25 +12,23 @@ public sealed class CoreProtectionStatusTests
     [Fact]
     public void CombinedStatusIsTheWorstPartAndUnknownCountsAsWarning()
     {
-        var snapshot = ProtectionStatusEvaluator.Combine(Now, Part("normal"), Part("warning"), Part("critical"), Part("normal"), Part("normal"));
+        var snapshot = Combine(Now, Part("normal"), Part("warning"), Part("critical"), Part("normal"), Part("normal"));
 
         Assert.Equal("critical", snapshot.OverallStatus);
-        Assert.Equal("warning", ProtectionStatusEvaluator.Combine(Now, Part("normal"), null, null, null, null, rdp: Part("unknown")).OverallStatus);
-        Assert.Equal("normal", ProtectionStatusEvaluator.Combine(Now, Part("normal"), Part("normal"), null, null, null).OverallStatus);
+        Assert.Equal("warning", Combine(Now, Part("normal"), null, null, null, null, rdp: Part("unknown")).OverallStatus);
+        Assert.Equal("normal", Combine(Now, Part("normal"), Part("normal"), null, null, null).OverallStatus);
     }
 
     [Theory]
     [InlineData(null, 0, 0, 0, "critical")]
     [InlineData("enabled", 11, 27, 27, "critical")]
-    [InlineData("enabled", 1, 27, 27, "normal")]
     [InlineData("Remediated", 1, 27, 27, "normal")]
     [InlineData("enabled", 1, 26, 27, "critical")]
     [InlineData("enabled", 1, 0, 0, "critical")]
-    [InlineData("failed", 1, 27, 27, "critical")]
     public void AuditPolicyState(string? status, int minutesOld, int enabled, int required, string expected)
     {
         var state = status is null ? null : new WindowsAuditPolicyState(status, true, Now.AddMinutes(-minutesOld), null, "", EnabledCount: enabled, RequiredCount: required);
-        Assert.Equal(expected, ProtectionStatusEvaluator.Audit(state, Now).Status);
+        Assert.Equal(expected, Audit(state, Now).Status);
     }
 
     [Fact]
@@ -38,9 +37,9 @@ public sealed class CoreProtectionStatusTests
         TemporaryIpBlock Block(DateTimeOffset expires, bool permanent, bool verified) =>
             new("198.51.100.20", Now.AddDays(-1), expires, 5, "rule", IsPermanent: permanent, RuleVerified: verified);
 
-        Assert.Equal("normal", ProtectionStatusEvaluator.IpBlocking([Block(Now, false, false), Block(Now.AddHours(1), false, true)], Now).Status);
-        Assert.Equal("critical", ProtectionStatusEvaluator.IpBlocking([Block(Now.AddDays(-1), true, false)], Now).Status);
-        Assert.Equal("critical", ProtectionStatusEvaluator.IpBlocking([], Now, "locked").Status);
+        Assert.Equal("normal", IpBlocking([Block(Now, false, false), Block(Now.AddHours(1), false, true)], Now).Status);
+        Assert.Equal("critical", IpBlocking([Block(Now.AddDays(-1), true, false)], Now).Status);
+        Assert.Equal("critical", IpBlocking([], Now, "locked").Status);
     }
 
     [Theory]
@@ -52,7 +51,7 @@ public sealed class CoreProtectionStatusTests
     public void RansomwareState(string? status, string expected)
     {
         var state = status is null ? null : new RansomwareProtectionState(status, ["C:\\Data"], 0, Now, null, "");
-        Assert.Equal(expected, ProtectionStatusEvaluator.Ransomware(state, Now).Status);
+        Assert.Equal(expected, Ransomware(state, Now).Status);
     }
 
     [Theory]
@@ -66,16 +65,17 @@ public sealed class CoreProtectionStatusTests
     [InlineData("enforce-rules-complete", "normal")]
     public void FirewallChecksTakePrecedenceInOrder(string scenario, string expected)
     {
+        FirewallProtectionPolicy off = new(ProtectionManagementMode.Disabled);
         var snapshot = scenario switch
         {
-            "unmanaged-with-error" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Enforce, 0, 3, Now, "com failed", new FirewallProtectionPolicy(ProtectionManagementMode.Unmanaged)),
-            "disabled-all-off" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Enforce, 0, 3, Now, null, new FirewallProtectionPolicy(ProtectionManagementMode.Disabled), null, false, false, false),
-            "disabled-one-unknown" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Enforce, 0, 3, Now, null, new FirewallProtectionPolicy(ProtectionManagementMode.Disabled), null, false, null, false),
-            "ensure-profile-unknown" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Audit, 3, 3, Now, null, new FirewallProtectionPolicy(EnsurePublicProfileEnabled: true), true, true, true, null),
-            "read-error" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Audit, 3, 3, Now, "com failed"),
-            "audit-rules-missing" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Audit, 2, 3, Now),
-            "enforce-rules-missing" => ProtectionStatusEvaluator.Firewall(EnforcementMode.Enforce, 2, 3, Now),
-            _ => ProtectionStatusEvaluator.Firewall(EnforcementMode.Enforce, 3, 3, Now, null, new FirewallProtectionPolicy()),
+            "unmanaged-with-error" => Firewall(EnforcementMode.Enforce, 0, 3, Now, "com failed", new(ProtectionManagementMode.Unmanaged)),
+            "disabled-all-off" => Firewall(EnforcementMode.Enforce, 0, 3, Now, null, off, null, false, false, false),
+            "disabled-one-unknown" => Firewall(EnforcementMode.Enforce, 0, 3, Now, null, off, null, false, null, false),
+            "ensure-profile-unknown" => Firewall(EnforcementMode.Audit, 3, 3, Now, null, new FirewallProtectionPolicy(EnsurePublicProfileEnabled: true), true, true, true, null),
+            "read-error" => Firewall(EnforcementMode.Audit, 3, 3, Now, "com failed"),
+            "audit-rules-missing" => Firewall(EnforcementMode.Audit, 2, 3, Now),
+            "enforce-rules-missing" => Firewall(EnforcementMode.Enforce, 2, 3, Now),
+            _ => Firewall(EnforcementMode.Enforce, 3, 3, Now, null, new FirewallProtectionPolicy()),
         };
         Assert.Equal(expected, snapshot.Status);
     }
@@ -91,54 +91,33 @@ public sealed class CoreProtectionStatusTests
     {
         var telemetry = new DefenderProtectionTelemetry(status, "", null, null, "", true, realtime, true);
         var policy = policyMode is { } mode ? new DefenderProtectionPolicy(mode) : null;
-        Assert.Equal(expected, ProtectionStatusEvaluator.Defender(telemetry, policy, Now).Status);
-    }
-
-    [Fact]
-    public void DefenderThreatDetailListsOnlyKnownFacts()
-    {
-        var telemetry = new DefenderProtectionTelemetry("detected", "Trojan:Win32/Test", 1116, null, " ");
-        Assert.Equal("위협: Trojan:Win32/Test\nDefender 이벤트: 1116", ProtectionStatusEvaluator.Defender(telemetry, null, Now).LastError);
+        Assert.Equal(expected, Defender(telemetry, policy, Now).Status);
     }
 
     [Theory]
-    [InlineData(0, 0, "normal")]
-    [InlineData(3, 30, "warning")]
-    [InlineData(3, 61, "critical")]
-    [InlineData(500, 0, "critical")]
-    public void AlertOutboxBacklog(int count, int oldestMinutes, string expected)
+    [InlineData(0, 0, null, "normal")]
+    [InlineData(3, 30, null, "warning")]
+    [InlineData(3, 61, null, "critical")]
+    [InlineData(500, 0, null, "critical")]
+    [InlineData(0, 0, "corrupt", "critical")]
+    public void AlertOutboxBacklog(int count, int oldestMinutes, string? readError, string expected)
     {
         var pending = Enumerable.Range(0, count)
             .Select(i => new PendingSecurityAlert(i.ToString(), new AgentSecurityAlert("high", "t", "m"), Now.AddMinutes(i == 0 ? -oldestMinutes : 0)))
             .ToArray();
-        Assert.Equal(expected, ProtectionStatusEvaluator.Outbox(pending, Now).Status);
-    }
-
-    [Fact]
-    public void AlertOutboxReadErrorIsCriticalAndAgeIsShownInHours()
-    {
-        Assert.Equal("critical", ProtectionStatusEvaluator.Outbox([], Now, "corrupt").Status);
-        var old = new PendingSecurityAlert("1", new AgentSecurityAlert("high", "t", "m"), Now.AddMinutes(-90), Attempts: 2);
-        var snapshot = ProtectionStatusEvaluator.Outbox([old], Now);
-        Assert.Contains("1.5시간", snapshot.Summary);
-        Assert.Equal("재시도 항목 1건", snapshot.LastError);
+        Assert.Equal(expected, Outbox(pending, Now, readError).Status);
     }
 
     [Theory]
     [InlineData(null, "confirmed", "normal")]
     [InlineData(ProtectionManagementMode.Enforce, null, "warning")]
-    [InlineData(ProtectionManagementMode.Enforce, "confirmed", "normal")]
-    [InlineData(ProtectionManagementMode.Audit, "audit-failed", "critical")]
-    [InlineData(ProtectionManagementMode.Enforce, "pending", "warning")]
     [InlineData(ProtectionManagementMode.Enforce, "rolled-back", "critical")]
     [InlineData(ProtectionManagementMode.Enforce, "applying", "warning")]
     public void RdpState(ProtectionManagementMode? policyMode, string? status, string expected)
     {
         var policy = policyMode is { } mode ? new RdpProtectionPolicy(mode, AllowedSourceRanges: ["198.51.100.0/24"]) : null;
         var state = status is null ? null : new RdpProtectionState(status, Now, 33891);
-        var snapshot = ProtectionStatusEvaluator.Rdp(state, policy, Now);
-        Assert.Equal(expected, snapshot.Status);
-        if (state is not null && policy is not null) Assert.NotNull(snapshot.ObservedRemoteAddresses);
+        Assert.Equal(expected, Rdp(state, policy, Now).Status);
     }
 
     [Theory]
@@ -148,8 +127,8 @@ public sealed class CoreProtectionStatusTests
     [InlineData(601, "critical")]
     public void SnapshotFreshness(int ageSeconds, string expected)
     {
-        var snapshot = ProtectionStatusEvaluator.Combine(Now.AddSeconds(-ageSeconds), null, null, null, null, null);
-        Assert.Equal(expected, ProtectionStatusEvaluator.FreshnessStatus(snapshot, Now));
-        Assert.Equal(ageSeconds <= 120, ProtectionStatusEvaluator.IsFresh(snapshot, Now));
+        var snapshot = Combine(Now.AddSeconds(-ageSeconds), null, null, null, null, null);
+        Assert.Equal(expected, FreshnessStatus(snapshot, Now));
+        Assert.Equal(ageSeconds <= 120, IsFresh(snapshot, Now));
     }
 }

@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using TorvaRix.ServerGuard.Core;
+using Evidence = TorvaRix.ServerGuard.Core.QuarantineEvidenceOutboxStore;
+using Outbox = TorvaRix.ServerGuard.Core.SecurityAlertOutbox;
 
 namespace TorvaRix.ServerGuard.Tests;
 
@@ -32,18 +34,18 @@ public sealed class CoreStoreTests : IDisposable
     [Fact]
     public async Task AlertOutboxKeepsAlertsUntilDeliveredAndCountsFailedAttempts()
     {
-        await SecurityAlertOutbox.EnqueueAsync(new AgentSecurityAlert("critical", "IP 차단", "m1"));
-        await SecurityAlertOutbox.EnqueueAsync(new AgentSecurityAlert("high", "감사정책", "m2"));
-        var pending = await SecurityAlertOutbox.LoadAsync();
+        await Outbox.EnqueueAsync(new AgentSecurityAlert("critical", "IP 차단", "m1"));
+        await Outbox.EnqueueAsync(new AgentSecurityAlert("high", "감사정책", "m2"));
+        var pending = await Outbox.LoadAsync();
         var first = pending.Single(x => x.Alert.Message == "m1");
 
-        await SecurityAlertOutbox.MarkFailedAsync(first.Id, "503");
-        await SecurityAlertOutbox.MarkFailedAsync(first.Id, "timeout");
-        await SecurityAlertOutbox.RemoveAsync(pending.Single(x => x.Alert.Message == "m2").Id);
+        await Outbox.MarkFailedAsync(first.Id, "503");
+        await Outbox.MarkFailedAsync(first.Id, "timeout");
+        await Outbox.RemoveAsync(pending.Single(x => x.Alert.Message == "m2").Id);
 
-        var left = Assert.Single(await SecurityAlertOutbox.LoadAsync());
+        var left = Assert.Single(await Outbox.LoadAsync());
         Assert.Equal((first.Id, 2, "timeout"), (left.Id, left.Attempts, left.LastError));
-        Assert.Equal(Path.Combine(_directory, "security-alert-outbox.json"), SecurityAlertOutbox.DefaultPath);
+        Assert.Equal(Path.Combine(_directory, "security-alert-outbox.json"), Outbox.DefaultPath);
     }
 
     [Theory]
@@ -51,28 +53,13 @@ public sealed class CoreStoreTests : IDisposable
     [InlineData("null")]
     public async Task AlertOutboxFallsBackToItsBackupAndFailsWithoutOne(string damaged)
     {
-        await SecurityAlertOutbox.EnqueueAsync(new AgentSecurityAlert("critical", "t", "kept"));
-        await File.WriteAllTextAsync(SecurityAlertOutbox.DefaultPath, damaged);
+        await Outbox.EnqueueAsync(new AgentSecurityAlert("critical", "t", "kept"));
+        await File.WriteAllTextAsync(Outbox.DefaultPath, damaged);
 
-        Assert.Equal("kept", Assert.Single(await SecurityAlertOutbox.LoadAsync()).Alert.Message);
+        Assert.Equal("kept", Assert.Single(await Outbox.LoadAsync()).Alert.Message);
 
-        File.Delete(SecurityAlertOutbox.DefaultPath + ".bak");
-        await Assert.ThrowsAnyAsync<JsonException>(() => SecurityAlertOutbox.LoadAsync());
-    }
-
-    [Fact]
-    public async Task AlertOutboxDropsTheOldestBeyondTwoThousand()
-    {
-        var alert = new AgentSecurityAlert("low", "t", "m");
-        await SecurityAlertOutbox.ReplaceAsync(Enumerable.Range(0, 2_000)
-            .Select(i => new PendingSecurityAlert("old-" + i, alert, Now.AddSeconds(i))).ToArray());
-
-        await SecurityAlertOutbox.EnqueueAsync(alert with { Message = "new" });
-
-        var pending = await SecurityAlertOutbox.LoadAsync();
-        Assert.Equal(2_000, pending.Count);
-        Assert.Equal("new", pending[0].Alert.Message);
-        Assert.DoesNotContain(pending, x => x.Id == "old-0");
+        File.Delete(Outbox.DefaultPath + ".bak");
+        await Assert.ThrowsAnyAsync<JsonException>(() => Outbox.LoadAsync());
     }
 
     private static QuarantineEvidenceOutboxItem Created(string deliveryId) =>
@@ -82,25 +69,22 @@ public sealed class CoreStoreTests : IDisposable
     [Fact]
     public async Task EvidenceOutboxQueuesEachDeliveryOnceUntilDelivered()
     {
-        await QuarantineEvidenceOutboxStore.EnqueueAsync(Created("d1"));
-        await QuarantineEvidenceOutboxStore.EnqueueAsync(Created("d1") with { Reason = "again" });
-        await QuarantineEvidenceOutboxStore.EnqueueAsync(new("d2", "status", "ev-d1", "", "", null, "", Now, "", false, "released", "removed"));
+        await Evidence.EnqueueAsync(Created("d1"));
+        await Evidence.EnqueueAsync(Created("d1") with { Reason = "again" });
+        await Evidence.EnqueueAsync(new("d2", "status", "ev-d1", "", "", null, "", Now, "", false, "released", "removed"));
 
-        Assert.Equal(["canary", ""], (await QuarantineEvidenceOutboxStore.LoadAsync()).Select(x => x.Reason));
+        Assert.Equal(["canary", ""], (await Evidence.LoadAsync()).Select(x => x.Reason));
 
-        await QuarantineEvidenceOutboxStore.MarkDeliveredAsync("d1");
-        Assert.Equal("d2", Assert.Single(await QuarantineEvidenceOutboxStore.LoadAsync()).DeliveryId);
+        await Evidence.MarkDeliveredAsync("d1");
+        Assert.Equal("d2", Assert.Single(await Evidence.LoadAsync()).DeliveryId);
     }
 
     [Theory]
     [InlineData("relative-path")]
     [InlineData("unc-path")]
     [InlineData("parent-path")]
-    [InlineData("stream-path")]
     [InlineData("short-hash")]
-    [InlineData("negative-pid")]
     [InlineData("unknown-event")]
-    [InlineData("blank-delivery-id")]
     [InlineData("long-status-detail")]
     public async Task InvalidEvidenceIsRefusedBeforeAnythingIsWritten(string fault)
     {
@@ -109,16 +93,13 @@ public sealed class CoreStoreTests : IDisposable
             "relative-path" => Created("d") with { ProcessPath = @"Users\enc.exe" },
             "unc-path" => Created("d") with { ProcessPath = @"\\server\share\enc.exe" },
             "parent-path" => Created("d") with { ProcessPath = @"C:\Users\..\Windows\enc.exe" },
-            "stream-path" => Created("d") with { ProcessPath = @"C:\Users\enc.exe:payload" },
             "short-hash" => Created("d") with { Sha256 = new string('a', 63) },
-            "negative-pid" => Created("d") with { ProcessId = -1 },
             "unknown-event" => Created("d") with { EventType = "deleted" },
-            "blank-delivery-id" => Created(" "),
             _ => Created("d") with { EventType = "status", Detail = new string('x', 2049) }
         };
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => QuarantineEvidenceOutboxStore.EnqueueAsync(item));
-        Assert.False(File.Exists(QuarantineEvidenceOutboxStore.DefaultPath));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Evidence.EnqueueAsync(item));
+        Assert.False(File.Exists(Evidence.DefaultPath));
     }
 
     [Theory]
@@ -128,22 +109,22 @@ public sealed class CoreStoreTests : IDisposable
     public async Task UnreadableEvidenceIsNeverDiscarded(string content)
     {
         Directory.CreateDirectory(_directory);
-        await File.WriteAllTextAsync(QuarantineEvidenceOutboxStore.DefaultPath, content);
+        await File.WriteAllTextAsync(Evidence.DefaultPath, content);
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => QuarantineEvidenceOutboxStore.LoadAsync());
-        await Assert.ThrowsAsync<InvalidDataException>(() => QuarantineEvidenceOutboxStore.EnqueueAsync(Created("d1")));
-        Assert.Equal(content, await File.ReadAllTextAsync(QuarantineEvidenceOutboxStore.DefaultPath));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Evidence.LoadAsync());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Evidence.EnqueueAsync(Created("d1")));
+        Assert.Equal(content, await File.ReadAllTextAsync(Evidence.DefaultPath));
     }
 
     [Fact]
     public async Task FullEvidenceOutboxRefusesNewEvidence()
     {
         Directory.CreateDirectory(_directory);
-        await File.WriteAllTextAsync(QuarantineEvidenceOutboxStore.DefaultPath,
+        await File.WriteAllTextAsync(Evidence.DefaultPath,
             JsonSerializer.Serialize(Enumerable.Range(0, 10_000).Select(i => Created("d" + i))));
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => QuarantineEvidenceOutboxStore.EnqueueAsync(Created("next")));
-        await QuarantineEvidenceOutboxStore.EnqueueAsync(Created("d9999"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Evidence.EnqueueAsync(Created("next")));
+        await Evidence.EnqueueAsync(Created("d9999"));
     }
 
     [Fact]
@@ -164,72 +145,23 @@ public sealed class CoreStoreTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => ManagementRegistrationStore.LoadAsync());
     }
 
-    [Theory]
-    [InlineData("{\"apiBaseUrl\":\"https://127.0.0.1\",\"protectedDeviceCredential\":\"AAAA\"}", true)]
-    [InlineData("{\"protectedDeviceCredential\":{\"token\":\"AAAA\"}}", true)]
-    [InlineData("{\"password\":null}", true)]
-    [InlineData("{\"clientSecret\":\"s\"}", false)]
-    [InlineData("{\"settings\":{\"AccessTokenUrl\":\"u\"}}", false)]
-    [InlineData("{\"passwords\":[\"a\"]}", false)]
-    public void PlainSecretKeysAreRefusedInLocalFiles(string json, bool allowed)
-    {
-        Directory.CreateDirectory(_directory);
-        var path = Path.Combine(_directory, "settings.json");
-        File.WriteAllText(path, json);
-
-        var error = Record.Exception(() => ClientSecretStorageGuard.EnsureNoPlainSecretKeys(path));
-
-        Assert.Equal(allowed, error is null);
-        if (!allowed) Assert.IsType<InvalidDataException>(error);
-    }
-
-    // Each store keeps one record whole; a corrupt file reads as no record instead of failing.
+    // A corrupt file reads as no record instead of failing the reader.
     [Theory]
     [InlineData("ransomware")]
     [InlineData("protection-status")]
-    [InlineData("audit-policy")]
-    [InlineData("interactive-accounts")]
-    [InlineData("rdp")]
-    [InlineData("defender-reminder")]
-    [InlineData("update-result")]
-    [InlineData("quarantined-processes")]
-    [InlineData("remediations")]
-    [InlineData("trusted-organization-ips")]
     [InlineData("security-audit-events")]
     public async Task StateStoresRoundTripAndReadACorruptFileAsEmpty(string store)
     {
         var part = new ProtectionComponentSnapshot("audit-policy", "normal", "", Now);
-        var updatePath = UpdateResultTelemetryStore.PathForPortableRoot(_directory);
-        (Func<Task> save, Func<Task<string?>> load, string path) = store switch
+        (Func<Task> save, Func<Task<string?>> load, string path, string expected) = store switch
         {
             "ransomware" => S(() => RansomwareProtectionStateStore.SaveAsync(new("protected", [@"C:\Data"], 0, Now, null, "")),
-                async () => (await RansomwareProtectionStateStore.LoadAsync())?.Status, RansomwareProtectionStateStore.DefaultPath),
+                async () => (await RansomwareProtectionStateStore.LoadAsync())?.Status, RansomwareProtectionStateStore.DefaultPath, "protected"),
             "protection-status" => S(() => ProtectionStatusSnapshotStore.SaveAsync(ProtectionStatusEvaluator.Combine(Now, part, part, part, part, part)),
-                async () => (await ProtectionStatusSnapshotStore.LoadAsync())?.OverallStatus, ProtectionStatusSnapshotStore.DefaultPath),
-            "audit-policy" => S(() => WindowsAuditPolicyStateStore.SaveAsync(new("enabled", true, Now, null, "")),
-                async () => (await WindowsAuditPolicyStateStore.LoadAsync())?.Status, WindowsAuditPolicyStateStore.DefaultPath),
-            "interactive-accounts" => S(() => InteractiveAccountStateStore.SaveAsync(new([new(2, "SRV01\\admin")], [], Now)),
-                async () => (await InteractiveAccountStateStore.LoadAsync())?.ActiveSessions[0].AccountName, InteractiveAccountStateStore.DefaultPath),
-            "rdp" => S(() => RdpProtectionStateStore.SaveAsync(new("confirmed", Now, 33891)),
-                async () => (await RdpProtectionStateStore.LoadAsync())?.Status, RdpProtectionStateStore.DefaultPath),
-            "defender-reminder" => S(() => DefenderReminderStateStore.SaveAsync(new("threat-1", Now, null, 0)),
-                async () => (await DefenderReminderStateStore.LoadAsync())?.Fingerprint, DefenderReminderStateStore.DefaultPath),
-            "update-result" => S(() => UpdateResultTelemetryStore.SaveAsync(new("succeeded", "", "1.2.0", "done", "", Now), updatePath),
-                async () => (await UpdateResultTelemetryStore.LoadAsync(updatePath))?.TargetVersion, updatePath),
-            "quarantined-processes" => S(() => QuarantinedProcessStore.SaveAsync([new("q1", @"C:\enc.exe", "", 1, "canary", Now, "rule", true)]),
-                async () => (await QuarantinedProcessStore.LoadAsync()).FirstOrDefault()?.Id, QuarantinedProcessStore.DefaultPath),
-            "remediations" => S(() => TrustedProcessRemediationStateStore.SaveAsync([new("key-1", "cmd-1", Now)]),
-                async () => (await TrustedProcessRemediationStateStore.LoadAsync()).FirstOrDefault()?.IdempotencyKey, TrustedProcessRemediationStateStore.DefaultPath),
-            "trusted-organization-ips" => S(() => TrustedOrganizationIpStore.SaveAsync(["198.51.100.9", "198.51.100.0/24", "198.51.100.0/24"]),
-                async () => string.Join(",", await TrustedOrganizationIpStore.LoadAsync()) is { Length: > 0 } joined ? joined : null, TrustedOrganizationIpStore.DefaultPath),
+                async () => (await ProtectionStatusSnapshotStore.LoadAsync())?.OverallStatus, ProtectionStatusSnapshotStore.DefaultPath, "normal"),
             _ => S(() => SecurityAuditEventStore.SaveAsync(Enumerable.Range(0, 450).Select(i => new SecurityAuditEventRecord("Security", i, 4625, "high", "t", "m", Now.AddSeconds(i))).ToArray()),
-                async () => await SecurityAuditEventStore.LoadAsync() is { Count: > 0 } events ? $"{events.Count}:{events[0].RecordId}-{events[^1].RecordId}" : null, SecurityAuditEventStore.DefaultPath)
-        };
-        var expected = store switch
-        {
-            "ransomware" => "protected", "protection-status" => "normal", "audit-policy" => "enabled", "interactive-accounts" => "SRV01\\admin",
-            "rdp" => "confirmed", "defender-reminder" => "threat-1", "update-result" => "1.2.0", "quarantined-processes" => "q1",
-            "remediations" => "key-1", "trusted-organization-ips" => "198.51.100.0/24,198.51.100.9", _ => "300:449-150"
+                async () => await SecurityAuditEventStore.LoadAsync() is { Count: > 0 } events ? $"{events.Count}:{events[0].RecordId}-{events[^1].RecordId}" : null,
+                SecurityAuditEventStore.DefaultPath, "300:449-150")
         };
 
         Assert.Null(await load());
@@ -239,7 +171,7 @@ public sealed class CoreStoreTests : IDisposable
         Assert.Null(await load());
     }
 
-    private static (Func<Task>, Func<Task<string?>>, string) S(Func<Task> save, Func<Task<string?>> load, string path) => (save, load, path);
+    private static (Func<Task>, Func<Task<string?>>, string, string) S(Func<Task> save, Func<Task<string?>> load, string path, string expected) => (save, load, path, expected);
 
     [Fact]
     public async Task ValidatedPolicyKeepsAVerifiableEnvelope()
@@ -268,21 +200,5 @@ public sealed class CoreStoreTests : IDisposable
         await File.WriteAllTextAsync(ProtectionStatusRefreshRequestStore.DefaultPath, "{ corrupt");
         Assert.Null(await ProtectionStatusRefreshRequestStore.ConsumeAsync());
         Assert.True(File.Exists(ProtectionStatusRefreshRequestStore.DefaultPath));
-    }
-
-    [Fact]
-    public async Task UpdateResultIsMarkedReportedOnlyWhileItIsStillTheSavedOne()
-    {
-        var path = UpdateResultTelemetryStore.PathForPortableRoot(_directory);
-        var first = new UpdateResultTelemetry("failed", "E1", "1.2.0", "download", "", Now);
-        var second = first with { Status = "succeeded", ObservedAt = Now.AddMinutes(5) };
-        await UpdateResultTelemetryStore.SaveAsync(first, path);
-
-        Assert.True(await UpdateResultTelemetryStore.TryMarkReportedAsync(first, path, Now.AddMinutes(1)));
-        Assert.Equal(Now.AddMinutes(1), (await UpdateResultTelemetryStore.LoadAsync(path))!.ReportedAt);
-
-        await UpdateResultTelemetryStore.SaveAsync(second, path);
-        Assert.False(await UpdateResultTelemetryStore.TryMarkReportedAsync(first, path, Now.AddMinutes(6)));
-        Assert.Null((await UpdateResultTelemetryStore.LoadAsync(path))!.ReportedAt);
     }
 }

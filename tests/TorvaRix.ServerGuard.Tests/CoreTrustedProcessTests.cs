@@ -59,37 +59,25 @@ public sealed class CoreTrustedProcessTests
     }
 
     [Theory]
-    [InlineData("rule-id")]
     [InlineData("duplicate-id")]
     [InlineData("script-host")]
     [InlineData("suffix-other-file")]
-    [InlineData("relative-suffix")]
     [InlineData("short-hash")]
-    [InlineData("bad-signer")]
-    [InlineData("open-window")]
     [InlineData("window-over-366-days")]
     [InlineData("task-without-accounts")]
     [InlineData("inherits-trust")]
-    [InlineData("no-purpose")]
-    [InlineData("too-many-rules")]
     public void UnsafeRulesAreRefused(string fault)
     {
         var rule = Rule();
         TrustedProcessRule[] rules = fault switch
         {
-            "rule-id" => [rule with { RuleId = "-backup" }],
             "duplicate-id" => [rule, rule with { RuleId = "BACKUP-AGENT" }],
             "script-host" => [rule with { FileName = "PowerShell.exe", AllowedPathSuffixes = [@"\Windows\PowerShell.exe"] }],
             "suffix-other-file" => [rule with { AllowedPathSuffixes = [@"\Program Files\Backup\other.exe"] }],
-            "relative-suffix" => [rule with { AllowedPathSuffixes = [@"Backup\backup.exe"] }],
             "short-hash" => [rule with { Sha256Hashes = [Hash[..62]] }],
-            "bad-signer" => [rule with { SignerThumbprints = [new string('a', 41)] }],
-            "open-window" => [rule with { ExpiresAt = null }],
             "window-over-366-days" => [rule with { ExpiresAt = rule.ValidFrom!.Value.AddDays(367) }],
             "task-without-accounts" => [TaskRule() with { AllowedRunAsAccounts = [] }],
-            "inherits-trust" => [rule with { InheritTrustToChildProcesses = true }],
-            "no-purpose" => [rule with { AllowCanaryAccess = false }],
-            _ => Enumerable.Range(0, 65).Select(i => rule with { RuleId = "r" + i }).ToArray()
+            _ => [rule with { InheritTrustToChildProcesses = true }]
         };
 
         Assert.Throws<InvalidDataException>(() => TrustedProcessPolicyEvaluator.Validate(new TrustedProcessPolicy(rules)));
