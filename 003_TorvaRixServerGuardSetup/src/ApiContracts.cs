@@ -4,8 +4,8 @@ internal sealed record SetupRegistrationInput(
     string ApiBaseUrl,
     string EnrollmentToken,
     string MachineName,
-    string? EnrollmentFile,
-    bool DeleteEnrollmentFile);
+    string? EnrollmentFile = null,
+    bool DeleteEnrollmentFile = true);
 
 /// <summary>
 /// Every field is nullable, so readers must handle any value being absent.

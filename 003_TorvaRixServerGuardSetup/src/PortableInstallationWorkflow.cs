@@ -906,7 +906,7 @@ internal static class PortableInstallationWorkflow
     /// <summary>
     /// When allowed is null, only exit code 0 counts as success.
     /// </summary>
-    private static async Task RunRequiredAsync(string file, IReadOnlyList<string> args, CancellationToken token, IReadOnlyCollection<int>? allowed = null)
+    internal static async Task RunRequiredAsync(string file, IReadOnlyList<string> args, CancellationToken token, IReadOnlyCollection<int>? allowed = null)
     {
         allowed ??= new[] { 0 };
         var exit = await RunAsync(file, args, token);
@@ -921,7 +921,7 @@ internal static class PortableInstallationWorkflow
     /// outputSuccess, the exit code is replaced by 0 when the predicate matches stdout and 1
     /// otherwise; for example, sc query counts as 0 only if the output contains RUNNING.
     /// </summary>
-    private static async Task<int> RunAsync(string file, IReadOnlyList<string> args, CancellationToken token, Func<string, bool>? outputSuccess = null)
+    internal static async Task<int> RunAsync(string file, IReadOnlyList<string> args, CancellationToken token, Func<string, bool>? outputSuccess = null)
     {
         using var p = new Process { StartInfo = new ProcessStartInfo(file) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } };
         foreach (var a in args) p.StartInfo.ArgumentList.Add(a);

@@ -125,7 +125,9 @@ internal sealed class SetupForm : Form
         {
             Description = "TorvaRix Server Guard를 설치할 폴더를 선택하세요.",
             SelectedPath = _installDirectory.Text,
+#if NET
             UseDescriptionForTitle = true,
+#endif
             ShowNewFolderButton = true
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
@@ -194,7 +196,7 @@ internal sealed class SetupForm : Form
         {
             var workflow = new SetupOrchestrator();
             var result = await workflow.InstallAsync(
-                new SetupRegistrationInput(_apiBaseUrl.Text, _enrollmentToken.Text, _machineName.Text, DeploymentDocumentPath: _loadedDocumentPath),
+                new SetupRegistrationInput(_apiBaseUrl.Text, _enrollmentToken.Text, _machineName.Text, EnrollmentFile: _loadedDocumentPath),
                 installDirectory: _installDirectory.Text,
                 progress: message => BeginInvoke(() => SetStatus(message, false)));
             // The key is cleared only after a successful install. After a failure it stays in
@@ -262,7 +264,7 @@ internal sealed class SetupForm : Form
         {
             await UninstallWorkflow.UninstallAsync(
                 _installDirectory.Text,
-                removeLocalData: choice == DialogResult.Yes,
+                purgeOperationalData: choice == DialogResult.Yes,
                 progress: message => BeginInvoke(() => SetStatus(message, false)));
             MessageBox.Show(this, "프로그램 제거를 시작했습니다.", "설치형 제거", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // The window closes once removal has started. Failures leave it open with the error

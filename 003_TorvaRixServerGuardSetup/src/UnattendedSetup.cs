@@ -39,7 +39,7 @@ internal static class UnattendedSetup
                 ApiBaseUrl: data.ApiBaseUrl,
                 EnrollmentToken: data.EnrollmentToken,
                 MachineName: options.MachineName,
-                EnrollmentFilePath: data.FilePath,
+                EnrollmentFile: data.FilePath,
                 DeleteEnrollmentFile: options.DeleteEnrollmentFile),
                 options.PayloadDirectory,
                 options.InstallDirectory,
