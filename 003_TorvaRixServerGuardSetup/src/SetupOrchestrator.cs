@@ -17,8 +17,9 @@ internal sealed class SetupOrchestrator
         Action<string>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        // The payload is checked before registering, so a Setup without its files does not use up
-        // a device slot of the key.
+        // The input and then the payload are checked before registering, so a Setup without its
+        // files does not use up a device slot of the key.
+        SetupRegistrationWorkflow.Validate(input);
         var payload = SetupInstallationWorkflow.ResolvePayloadDirectory(payloadDirectory);
         var registration = await new SetupRegistrationWorkflow().RegisterAsync(input, progress, cancellationToken);
         var installation = await SetupInstallationWorkflow.InstallAsync(
