@@ -685,7 +685,7 @@ internal static class PortableInstallationWorkflow
     /// A missing service returns at once. Otherwise it polls every 500 ms up to 150 times, about 75
     /// seconds, then throws TimeoutException.
     /// </summary>
-    private static async Task StopServiceAsync(string name, CancellationToken token)
+    internal static async Task StopServiceAsync(string name, CancellationToken token)
     {
         if (!await ServiceExistsAsync(name, token)) return;
         _ = await RunAsync("sc.exe", new[] { "stop", name }, token);

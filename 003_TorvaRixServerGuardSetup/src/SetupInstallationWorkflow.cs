@@ -84,11 +84,11 @@ internal static class SetupInstallationWorkflow
             "TorvaRix Server Guard Agent",
             "서버 접근 공격과 보안 정책을 감시하는 TorvaRix Server Guard Agent");
 
-        // A repair overwrites files the running Agent and tray hold open; both are stopped first,
-        // and an absent service or tray is no failure.
+        // A repair overwrites files the running Agent and tray hold open; both are stopped first
+        // (the service is waited for), and an absent service or tray is no failure.
         await StepAsync("기존 Agent와 트레이 종료", progress, async () =>
         {
-            _ = await PortableInstallationWorkflow.RunAsync("sc.exe", ["stop", ServiceName], cancellationToken);
+            await PortableInstallationWorkflow.StopServiceAsync(ServiceName, cancellationToken);
             _ = await PortableInstallationWorkflow.RunAsync("taskkill.exe", ["/IM", TrayFile, "/T", "/F"], cancellationToken);
         }, bestEffort: true);
         await StepAsync("설치 파일 복사", progress, () =>
