@@ -685,7 +685,7 @@ internal static class PortableInstallationWorkflow
     /// A missing service returns at once. Otherwise it polls every 500 ms up to 150 times, about 75
     /// seconds, then throws TimeoutException.
     /// </summary>
-    private static async Task StopServiceAsync(string name, CancellationToken token)
+    internal static async Task StopServiceAsync(string name, CancellationToken token)
     {
         if (!await ServiceExistsAsync(name, token)) return;
         _ = await RunAsync("sc.exe", new[] { "stop", name }, token);
@@ -906,7 +906,7 @@ internal static class PortableInstallationWorkflow
     /// <summary>
     /// When allowed is null, only exit code 0 counts as success.
     /// </summary>
-    private static async Task RunRequiredAsync(string file, IReadOnlyList<string> args, CancellationToken token, IReadOnlyCollection<int>? allowed = null)
+    internal static async Task RunRequiredAsync(string file, IReadOnlyList<string> args, CancellationToken token, IReadOnlyCollection<int>? allowed = null)
     {
         allowed ??= new[] { 0 };
         var exit = await RunAsync(file, args, token);
@@ -921,7 +921,7 @@ internal static class PortableInstallationWorkflow
     /// outputSuccess, the exit code is replaced by 0 when the predicate matches stdout and 1
     /// otherwise; for example, sc query counts as 0 only if the output contains RUNNING.
     /// </summary>
-    private static async Task<int> RunAsync(string file, IReadOnlyList<string> args, CancellationToken token, Func<string, bool>? outputSuccess = null)
+    internal static async Task<int> RunAsync(string file, IReadOnlyList<string> args, CancellationToken token, Func<string, bool>? outputSuccess = null)
     {
         using var p = new Process { StartInfo = new ProcessStartInfo(file) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true } };
         foreach (var a in args) p.StartInfo.ArgumentList.Add(a);
