@@ -20,6 +20,7 @@ builder.Services.Configure<RansomwareProtectionOptions>(builder.Configuration.Ge
 builder.Services.AddSingleton<CentralManagementClient>();
 builder.Services.AddSingleton<ActivePolicyProvider>();
 builder.Services.AddHostedService<AuditDefenseWorker>();
+builder.Services.AddHostedService<AuditPolicyWorker>();
 builder.Services.AddHostedService<ProtectionStatusWorker>();
 builder.Services.AddHostedService<RansomwareProtectionWorker>();
 builder.Services.AddHostedService<TrayWatchdogWorker>();
