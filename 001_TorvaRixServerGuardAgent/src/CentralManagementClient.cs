@@ -11,7 +11,7 @@ namespace TorvaRix.ServerGuard.Agent;
 /// call carries the device id and its unprotected credential. Transport and HTTP failures surface
 /// as HttpRequestException, which is what the workers catch.
 /// </summary>
-internal sealed class CentralManagementClient(ILogger<CentralManagementClient> logger)
+internal sealed partial class CentralManagementClient(ILogger<CentralManagementClient> logger)
 {
     private const string DevicePath = "api/v1/server-guard/devices/";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
@@ -26,6 +26,15 @@ internal sealed class CentralManagementClient(ILogger<CentralManagementClient> l
     {
         await SecurityAlertOutbox.EnqueueAsync(alert, cancellationToken: ct);
         if (registration is null) return;
+        await DeliverPendingAlertsAsync(registration, ct);
+    }
+
+    /// <summary>
+    /// Also called on every heartbeat, so alerts queued while the server was unreachable go out
+    /// once it answers again.
+    /// </summary>
+    internal async Task DeliverPendingAlertsAsync(ManagementRegistration registration, CancellationToken ct = default)
+    {
         foreach (var pending in (await SecurityAlertOutbox.LoadAsync(cancellationToken: ct)).OrderBy(x => x.CreatedAt))
         {
             try

@@ -24,4 +24,5 @@ builder.Services.AddHostedService<ProtectionStatusWorker>();
 builder.Services.AddHostedService<RansomwareProtectionWorker>();
 builder.Services.AddHostedService<TrayWatchdogWorker>();
 builder.Services.AddHostedService<ExternalFileSharingFirewallWorker>();
+builder.Services.AddHostedService<CentralManagementWorker>();
 await builder.Build().RunAsync();
