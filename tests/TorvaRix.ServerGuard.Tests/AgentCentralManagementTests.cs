@@ -249,7 +249,7 @@ public sealed class AgentCentralManagementTests : IDisposable
     private SignedGuardPolicy Sign(GuardPolicyDocument policy) => GuardPolicySignature.Sign(policy, KeyId, _policyKey.ExportPkcs8PrivateKeyPem());
 
     private static DeviceAccountCommand Command(string id, string encrypted, string algorithm, DateTimeOffset expiresAt)
-        => new(id, CentralManagementWorker.AccountCommandAction, "storeadmin", encrypted, algorithm, "all", "key-" + id, DateTimeOffset.UtcNow, expiresAt);
+        => new(id, "reset-password", "storeadmin", encrypted, algorithm, "all", "key-" + id, DateTimeOffset.UtcNow, expiresAt);
 
     /// <summary>
     /// The central API answered on loopback: each request takes the next queued reply for its path
