@@ -34,6 +34,7 @@ internal sealed class ExternalFileSharingFirewallWorker(
     ];
 
     private readonly SingleFlightNativeProbe<NativeFirewallShadowSnapshot> _nativeProbe = new(NativeFirewallShadowProbe.Read);
+    private FirewallAuditPayload? _lastAudit;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -54,6 +55,11 @@ internal sealed class ExternalFileSharingFirewallWorker(
                         logger.LogWarning("External file sharing firewall rules were written again. ValidBefore={Valid}/{Required}", audit.ValidRules, RequiredRules.Length);
                         audit = await ReadAuditSnapshotAsync(stoppingToken);
                     }
+                    // The payload leaves out the observation time, so only a real change is logged.
+                    var payload = new FirewallAuditPayload(audit.Runtime, audit.ValidRules);
+                    if (payload != _lastAudit)
+                        logger.LogInformation("External file sharing firewall state: {Runtime}, ValidRules={Valid}/{Required}", payload.Runtime, payload.ValidRules, RequiredRules.Length);
+                    _lastAudit = payload;
                 }
                 catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
                 {
