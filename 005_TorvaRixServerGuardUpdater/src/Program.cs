@@ -68,35 +68,12 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
                 await DownloadWithRetryAsync(http, new Uri(url), package, progress: progress);
             }
 
-            progress.Report(new UpdateProgress(70, "파일 검증 중", "다운로드한 패키지의 SHA-256을 확인하고 있습니다."));
-            await using (var stream = File.OpenRead(package))
-            {
-                var digest = await SHA256.HashDataAsync(stream);
-                var actual = Convert.ToHexString(digest);
-                if (actual != expected)
-                {
-                    throw new InvalidDataException($"SHA-256가 일치하지 않습니다.\n예상: {expected}\n실제: {actual}");
-                }
-
-                // The signature is checked against the digest computed here, not the one passed on
-                // the command line. The key comes from the currently installed appsettings.json,
-                // not from the downloaded package.
-                VerifyReleaseSignature(installDirectory, actual, expectedSignature, expectedSigningKeyId);
-            }
+            await VerifyPackageAsync(package, expected, expectedSignature, expectedSigningKeyId, installDirectory, progress);
 
             progress.Report(new UpdateProgress(74, "패키지 무결성 확인 완료", "중앙 배포 정보의 SHA-256과 일치합니다."));
             progress.Report(new UpdateProgress(76, "압축 해제 중", "업데이트 파일을 안전한 임시 폴더에 풀고 있습니다."));
             ZipFile.ExtractToDirectory(package, extracted);
-            // The package layout may use either InstallerFiles or payload. InstallerFiles wins
-            // when both exist.
-            var payload = Directory.Exists(Path.Combine(extracted, "InstallerFiles"))
-                ? Path.Combine(extracted, "InstallerFiles") : Path.Combine(extracted, "payload");
-            string[] required = ["TorvaRix.ServerGuard.Agent.exe", "TorvaRix.ServerGuard.Tray.exe",
-                "TorvaRix.ServerGuard.Updater.exe", "TorvaRix.ServerGuard.Uninstall.exe", "appsettings.json"];
-            if (required.Any(x => !File.Exists(Path.Combine(payload, x))))
-            {
-                throw new InvalidDataException("업데이트 패키지에 필수 파일이 없습니다.");
-            }
+            var payload = ResolvePayload(extracted);
 
             progress.Report(new UpdateProgress(84, "보호 서비스 전환 중", "Agent와 트레이를 안전하게 종료하고 있습니다."));
             // Set just before the service is stopped. The catch block only restores files and
@@ -211,6 +188,45 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
     }
 
     /// <summary>
+    /// Shared by the managed and portable updates. installDirectory is the installed folder whose
+    /// appsettings.json and public key check the signature (for a portable root, its runtime).
+    /// </summary>
+    internal static async Task VerifyPackageAsync(string package, string expected, string expectedSignature,
+        string expectedSigningKeyId, string installDirectory, IProgress<UpdateProgress> progress)
+    {
+        progress.Report(new UpdateProgress(70, "파일 검증 중", "다운로드한 패키지의 SHA-256을 확인하고 있습니다."));
+        using (var stream = File.OpenRead(package))
+        {
+            var digest = await SHA256.HashDataAsync(stream);
+            var actual = Convert.ToHexString(digest);
+            if (actual != expected)
+            {
+                throw new InvalidDataException($"SHA-256가 일치하지 않습니다.\n예상: {expected}\n실제: {actual}");
+            }
+
+            // The signature is checked against the digest computed here, not the one passed on
+            // the command line. The key comes from the currently installed appsettings.json,
+            // not from the downloaded package.
+            VerifyReleaseSignature(installDirectory, actual, expectedSignature, expectedSigningKeyId);
+        }
+    }
+
+    internal static string ResolvePayload(string extracted)
+    {
+        // The package layout may use either InstallerFiles or payload. InstallerFiles wins
+        // when both exist.
+        var payload = Directory.Exists(Path.Combine(extracted, "InstallerFiles"))
+            ? Path.Combine(extracted, "InstallerFiles") : Path.Combine(extracted, "payload");
+        string[] required = ["TorvaRix.ServerGuard.Agent.exe", "TorvaRix.ServerGuard.Tray.exe",
+            "TorvaRix.ServerGuard.Updater.exe", "TorvaRix.ServerGuard.Uninstall.exe", "appsettings.json"];
+        if (required.Any(x => !File.Exists(Path.Combine(payload, x))))
+        {
+            throw new InvalidDataException("업데이트 패키지에 필수 파일이 없습니다.");
+        }
+        return payload;
+    }
+
+    /// <summary>
     /// Deletes this run's folder, then the shared parent only if it is empty, so folders of other
     /// runs stay. Failures are logged and never thrown.
     /// </summary>
@@ -236,7 +252,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
         }
     }
 
-    private static bool IsAutomatic(string[] args) => args.Contains("--automatic", StringComparer.OrdinalIgnoreCase);
+    internal static bool IsAutomatic(string[] args) => args.Contains("--automatic", StringComparer.OrdinalIgnoreCase);
 
     private sealed class InlineProgress : IProgress<UpdateProgress>
     {
@@ -318,7 +334,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
                 var total = response.Content.Headers.ContentLength;
                 using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
                 // File.Create truncates the file, so every retry restarts the download from zero.
-                await using var output = File.Create(destination);
+                using var output = File.Create(destination);
                 var buffer = new byte[81920];
                 long read = 0, lastProgress = 0;
                 while (true)
@@ -373,7 +389,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
                 ? $"{bytes / 1024d / 1024:0.0} MB"
                 : $"{bytes / 1024d:0.0} KB";
     }
-    private static string Required(string[] args, string name)
+    internal static string Required(string[] args, string name)
     {
         // Only the first occurrence counts, and the value is the next argument. A flag given last
         // throws.
@@ -447,7 +463,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
         throw new TimeoutException(processName + " 프로세스가 제한 시간 안에 종료되지 않았습니다.");
     }
 
-    private static async Task<int> Run(string file, IEnumerable<string> args)
+    internal static async Task<int> Run(string file, IEnumerable<string> args)
     {
         using var process = new Process
         {
