@@ -31,7 +31,8 @@ done
 cp -r "$work/setup/." "$work/portable/." "$out/"
 cp -r "$work/tray/." "$work/updater/." "$out/runtime/"
 cp "$work/agent/TorvaRix.ServerGuard.Agent" "$out/runtime/TorvaRix.ServerGuard.Agent.exe"
-cp "$work/agent/appsettings.json" ${RUNTIME_FILES:-} "$out/runtime/"
+cp "$work/agent/appsettings.json" "$out/runtime/"
+[ -z "${RUNTIME_FILES:-}" ] || cp $RUNTIME_FILES "$out/runtime/"
 find "$out" -name '*.pdb' -delete
 echo "portable folder: $out"
 
