@@ -140,7 +140,7 @@ internal sealed partial class MainForm : Form
             return false;
         }
 
-        var parts = value.Trim().Split('/', 2, StringSplitOptions.TrimEntries);
+        var parts = value.Trim().Split('/', 2).Select(part => part.Trim()).ToArray();
         if (!IPAddress.TryParse(parts[0], out var address)
             || address.AddressFamily != AddressFamily.InterNetwork)
         {

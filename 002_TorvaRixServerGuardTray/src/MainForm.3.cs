@@ -8,7 +8,7 @@ internal sealed partial class MainForm : Form
     /// <summary>
     /// Missing or unreadable stores fall back to defaults below, so the panel always renders.
     /// </summary>
-    private async Task RefreshDefenseInfoAsync()
+    private async Task RefreshDefenseAsync()
     {
         var p = await ValidatedPolicyStore.LoadAsync();
         var g = p?.Envelope.Policy;
@@ -24,9 +24,8 @@ internal sealed partial class MainForm : Form
         var quarantine = await QuarantinedProcessStore.LoadAsync();
         var auditText = audit?.Status switch { "enabled" => "정상", "disabled" => "비활성 — Audit 모드에서는 알림만 전송", "remediated" => "자동 복구 완료", "error" => "점검 오류", _ => "확인 대기" };
         var now = DateTimeOffset.UtcNow;
-        // Keeps only blocks whose end time is still in the future; times without an offset are
-        // read as UTC.
-        var recent = blocks.Where(x => DateTime.Parse(x.BlockedUntilUtc, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal) > now.UtcDateTime).ToArray();
+        // Keeps only blocks whose end time is still in the future.
+        var recent = blocks.Where(x => x.ExpiresAt > now).ToArray();
         var blockList = recent.Length == 0 ? "최근 12시간 새 IP 차단: 없음 (기존 차단 규칙은 계속 유지)" : "최근 12시간 새 IP 차단 (" + recent.Length + "개):\n" + string.Join("\n", recent.Select(FormatBlockLine));
         // Without a policy the limits show as 10 failures / 5 minutes and 24 hours. The count
         // covers every active quarantine entry, but only the first four are listed, each with at

@@ -26,8 +26,8 @@ internal sealed partial class MainForm : Form
         _headerStatus.Text = display.HeaderText;
         _headerStatus.ForeColor = display.HeaderColor;
         var policyState = await LoadPolicyStateSafelyAsync();
-        // Passive is the fallback when the policy state cannot be loaded.
-        var mode = policyState?.EffectiveMode ?? EnforcementMode.Passive;
+        // Audit is the fallback when the policy state cannot be loaded.
+        var mode = policyState?.EffectiveMode ?? EnforcementMode.Audit;
         // The header and status labels are updated before this check. An automatic refresh during
         // filter interaction stops here and leaves the pending flag set, so the rest runs later.
         if (automatic && IsFilterInteractionActive())

@@ -21,7 +21,7 @@ internal static class PortableUpdateManager
         var baseUrl = ReadApiBaseUrl(Path.Combine(current, "appsettings.json"));
         var endpoint = new Uri(new Uri(baseUrl.TrimEnd('/') + "/"), "api/v1/server-guard/release/portable");
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        await using var stream = await http.GetStreamAsync(endpoint);
+        using var stream = await http.GetStreamAsync(endpoint);
         using var doc = await JsonDocument.ParseAsync(stream);
         var root = doc.RootElement;
         var latest = Required(root, "appVersion"); var sha = Required(root, "sha256"); var download = Required(root, "downloadUrl");

@@ -124,7 +124,7 @@ internal sealed partial class MainForm : Form
         };
     }
 
-    static string FormatBlockLine(TemporaryIpBlock block)
+    internal static string FormatBlockLine(TemporaryIpBlock block)
     {
         // A permanent block shows at least strike 3 and a temporary one at least strike 1. For
         // example, a permanent block with StrikeCount 0 reads "3차".

@@ -217,13 +217,13 @@ internal static class SafetyScanner
     {
         // Unlike the remote-address and protocol checks, an empty port field matches nothing.
         if (string.IsNullOrWhiteSpace(value)) return false;
-        foreach (var token in value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        foreach (var token in value.Split(',').Select(part => part.Trim()).Where(part => part.Length > 0))
         {
             if (token.Equals("Any", StringComparison.OrdinalIgnoreCase) || token == "*") return true;
             if (int.TryParse(token, out var singlePort) && singlePort == port) return true;
             // Handles ranges such as "3380-3390", which match 3389. A reversed range like
             // "3390-3380" never matches.
-            var bounds = token.Split('-', 2, StringSplitOptions.TrimEntries);
+            var bounds = token.Split('-', 2).Select(part => part.Trim()).ToArray();
             if (bounds.Length == 2 &&
                 int.TryParse(bounds[0], out var first) &&
                 int.TryParse(bounds[1], out var last) &&
@@ -239,7 +239,7 @@ internal static class SafetyScanner
     {
         // An empty remote address is treated as unrestricted.
         if (string.IsNullOrWhiteSpace(value)) return true;
-        return value.Split(',', StringSplitOptions.TrimEntries).Any(item =>
+        return value.Split(',').Select(part => part.Trim()).Any(item =>
             item.Equals("Any", StringComparison.OrdinalIgnoreCase) ||
             item is "*" or "0.0.0.0/0" or "::/0");
     }
@@ -248,7 +248,7 @@ internal static class SafetyScanner
     {
         // An empty protocol is treated as including TCP. "6" is the IP protocol number for TCP.
         if (string.IsNullOrWhiteSpace(value)) return true;
-        return value.Split(',', StringSplitOptions.TrimEntries).Any(item =>
+        return value.Split(',').Select(part => part.Trim()).Any(item =>
             item.Equals("Any", StringComparison.OrdinalIgnoreCase) ||
             item.Equals("TCP", StringComparison.OrdinalIgnoreCase) ||
             item == "6");

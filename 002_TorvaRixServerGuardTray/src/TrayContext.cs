@@ -152,7 +152,7 @@ internal sealed class TrayContext : ApplicationContext
                     portable.LatestVersion + " 버전을 사용할 수 있습니다.\n우클릭 → 지금 업데이트에서 관리자 승인을 완료하세요.", ToolTipIcon.Info);
             return;
         }
-        var state = await MainForm.LoadRuntimeStateAsync();
+        var state = await Tray.MainForm.LoadRuntimeStateAsync();
         // Nothing is shown when the state could not be loaded, no update is flagged, or release
         // details are missing.
         if (state?.UpdateAvailable != true || state.LatestRelease is null) return;
@@ -210,11 +210,11 @@ internal sealed class TrayContext : ApplicationContext
             if (MessageBox.Show(portable.LatestVersion + " 버전으로 업데이트할까요?", "TorvaRix Server Guard 포터블 업데이트", MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
-            PortableUpdateManager.Start(portable);
+            PortableUpdateManager.Start(portable, automatic: false);
             RequestExit();
             return;
         }
-        var state = await MainForm.LoadRuntimeStateAsync();
+        var state = await Tray.MainForm.LoadRuntimeStateAsync();
         if (state?.LatestRelease is null)
         {
             MessageBox.Show("아직 중앙 업데이트 정보를 받지 못했습니다.", "업데이트");
