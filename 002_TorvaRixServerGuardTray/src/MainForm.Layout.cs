@@ -76,10 +76,11 @@ internal sealed partial class MainForm : Form
         _logLevel.DropDownClosed += HandleFilterInteractionEnded;
         _logSearch.TextChanged += (_, _) => RefreshLogs();
         _logSearch.Leave += HandleFilterInteractionEnded;
-        foreach (var (property, header) in new[] { ("OccurredAt", "시각"), ("Severity", "수준"), ("Category", "분류"), ("Account", "계정"), ("RemoteIp", "원격 IP"), ("Result", "결과"), ("Title", "제목"), ("EventId", "이벤트"), ("Source", "출처") })
-            _securityEvents.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = property, HeaderText = header });
-        _securityEvents.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Navy, ForeColor = TextPrimary, SelectionBackColor = Navy };
-        _securityEvents.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Navy2, ForeColor = TextPrimary, SelectionBackColor = Blue, SelectionForeColor = Color.White };
+        foreach (var (property, header, weight) in new[] { ("OccurredAt", "시각", 150), ("Severity", "수준", 60), ("Category", "분류", 90), ("Account", "계정", 90), ("RemoteIp", "원격 IP", 100), ("Result", "결과", 90), ("Title", "제목", 160), ("EventId", "이벤트", 55), ("Source", "출처", 60) })
+            _securityEvents.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = property, HeaderText = header, FillWeight = weight });
+        _securityEvents.Columns[0].DefaultCellStyle.Format = "yyyy-MM-dd HH:mm:ss";
+        _securityEvents.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Navy, ForeColor = TextPrimary, SelectionBackColor = Navy, Font = Font };
+        _securityEvents.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Navy2, ForeColor = TextPrimary, SelectionBackColor = Blue, SelectionForeColor = Color.White, Font = Font };
         _securityEvents.CellToolTipTextNeeded += (_, e) =>
         {
             if (e.RowIndex >= 0 && _securityEvents.Rows[e.RowIndex].DataBoundItem is SecurityEventViewRow row) e.ToolTipText = row.Message;
@@ -94,7 +95,7 @@ internal sealed partial class MainForm : Form
             var rdp = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
             rdp.Controls.AddRange([Caption("변경 예정 RDP 포트"), _rdpPort, _centralIp, _centralRdp]);
             _tabs.TabPages.Add(Page("설정", Grid(2,
-                CardPanel("허용 IP · CIDR 범위", _allowed, ActionButton("추가", (_, _) => AddAllowedRange(input)), input,
+                CardPanel("허용 IP · CIDR 범위", _allowed, input, ActionButton("추가", (_, _) => AddAllowedRange(input)),
                     ActionButton("선택 삭제", (_, _) => { if (_allowed.SelectedItem is { } item) _allowed.Items.Remove(item); })),
                 CardPanel("RDP · 중앙 변경", rdp, ActionButton("미리보기", (_, _) => PreviewRdp()), ActionButton("저장", (_, _) => SaveSettings())))));
             LoadSettings();

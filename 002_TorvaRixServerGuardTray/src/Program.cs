@@ -77,7 +77,7 @@ internal sealed partial class MainForm : Form
         };
         grid.DefaultCellStyle = new DataGridViewCellStyle
         {
-            BackColor = Color.FromArgb(10, 27, 46), ForeColor = TextPrimary,
+            BackColor = Color.FromArgb(10, 27, 46), ForeColor = TextPrimary, Font = form.Font,
             SelectionBackColor = Color.FromArgb(31, 78, 121), SelectionForeColor = Color.White,
             Padding = new Padding(5), WrapMode = DataGridViewTriState.True
         };
