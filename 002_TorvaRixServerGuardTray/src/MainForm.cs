@@ -157,7 +157,7 @@ internal sealed partial class MainForm : Form
         AppendDiagnosticText(" · ", TextMuted);
         AppendDiagnosticText($"정상 {normal}", normal > 0 ? StatusNormal : TextMuted);
         AppendDiagnosticText("\n" + completedLine, TextMuted);
-        if (!string.IsNullOrEmpty(freshnessLine)) AppendDiagnosticStatusLine(freshnessLine.TrimStart('\n'));
+        if (!string.IsNullOrEmpty(freshnessLine)) { AppendDiagnosticText("\n", TextMuted); AppendDiagnosticStatusLine(freshnessLine.TrimStart('\n')); }
         AppendDiagnosticText("\n\n", TextMuted);
         for (var index = 0; index < componentLines.Count; index++)
         {

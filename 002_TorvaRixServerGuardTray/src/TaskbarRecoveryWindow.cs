@@ -13,12 +13,12 @@ internal sealed class TaskbarRecoveryWindow : NativeWindow, IDisposable
     public TaskbarRecoveryWindow(Action onTaskbarCreated)
     {
         _onTaskbarCreated = onTaskbarCreated;
+        // Explorer and its TaskbarCreated broadcast exist only on Windows; elsewhere no window is made.
+        if (!OperatingSystem.IsWindows()) return;
         // Windows gives every process the same id for this name, so it matches the message
-        // Explorer broadcasts when the taskbar is recreated. Off Windows there is no Explorer and
-        // no user32, so no message id (-1) matches.
-        _taskbarCreatedMessage = OperatingSystem.IsWindows() ? RegisterWindowMessage("TaskbarCreated") : -1;
-        // Mono's X11 backend cannot create a window without a caption.
-        CreateHandle(new CreateParams { Caption = string.Empty });
+        // Explorer broadcasts when the taskbar is recreated.
+        _taskbarCreatedMessage = RegisterWindowMessage("TaskbarCreated");
+        CreateHandle(new CreateParams());
     }
 
     protected override void WndProc(ref Message message)
