@@ -79,7 +79,9 @@ internal sealed partial class MainForm : Form
         {
             BackColor = Color.FromArgb(10, 27, 46), ForeColor = TextPrimary, Font = form.Font,
             SelectionBackColor = Color.FromArgb(31, 78, 121), SelectionForeColor = Color.White,
-            Padding = new Padding(5), WrapMode = DataGridViewTriState.True
+            // Mono's grid takes no font from the grid when the style has none (set above), and draws
+            // no text in padded cells, so the padding is kept for Windows.
+            Padding = OperatingSystem.IsWindows() ? new Padding(5) : Padding.Empty, WrapMode = DataGridViewTriState.True
         };
         grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(13, 33, 55);
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Status", HeaderText = "상태", Width = 80 });
