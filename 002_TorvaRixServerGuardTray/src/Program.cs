@@ -77,9 +77,11 @@ internal sealed partial class MainForm : Form
         };
         grid.DefaultCellStyle = new DataGridViewCellStyle
         {
-            BackColor = Color.FromArgb(10, 27, 46), ForeColor = TextPrimary,
+            BackColor = Color.FromArgb(10, 27, 46), ForeColor = TextPrimary, Font = form.Font,
             SelectionBackColor = Color.FromArgb(31, 78, 121), SelectionForeColor = Color.White,
-            Padding = new Padding(5), WrapMode = DataGridViewTriState.True
+            // Mono's grid takes no font from the grid when the style has none (set above), and draws
+            // no text in padded cells, so the padding is kept for Windows.
+            Padding = OperatingSystem.IsWindows() ? new Padding(5) : Padding.Empty, WrapMode = DataGridViewTriState.True
         };
         grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(13, 33, 55);
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Status", HeaderText = "상태", Width = 80 });
@@ -124,7 +126,7 @@ internal sealed partial class MainForm : Form
         };
     }
 
-    static string FormatBlockLine(TemporaryIpBlock block)
+    internal static string FormatBlockLine(TemporaryIpBlock block)
     {
         // A permanent block shows at least strike 3 and a temporary one at least strike 1. For
         // example, a permanent block with StrikeCount 0 reads "3차".

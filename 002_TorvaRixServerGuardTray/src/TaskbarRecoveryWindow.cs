@@ -13,6 +13,8 @@ internal sealed class TaskbarRecoveryWindow : NativeWindow, IDisposable
     public TaskbarRecoveryWindow(Action onTaskbarCreated)
     {
         _onTaskbarCreated = onTaskbarCreated;
+        // Explorer and its TaskbarCreated broadcast exist only on Windows; elsewhere no window is made.
+        if (!OperatingSystem.IsWindows()) return;
         // Windows gives every process the same id for this name, so it matches the message
         // Explorer broadcasts when the taskbar is recreated.
         _taskbarCreatedMessage = RegisterWindowMessage("TaskbarCreated");
