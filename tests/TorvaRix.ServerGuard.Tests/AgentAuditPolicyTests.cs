@@ -9,7 +9,7 @@ namespace TorvaRix.ServerGuard.Tests;
 /// The worker cycle writes under the process-wide data directory variable, so this class shares
 /// the data directory collection with the other tests that set it.
 /// </summary>
-[Collection("TORVARIX_SERVERGUARD_DATA_DIRECTORY")]
+[Collection(CoreDataDirectoryCollection.Name)]
 public sealed class AgentAuditPolicyTests : IDisposable
 {
     private const string Logon = "{0CCE9215-69AE-11D9-BED3-505054503030}";

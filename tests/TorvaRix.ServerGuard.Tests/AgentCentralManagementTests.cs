@@ -11,17 +11,7 @@ using TorvaRix.ServerGuard.Core;
 
 namespace TorvaRix.ServerGuard.Tests;
 
-/// <summary>
-/// The Agent's stores follow a process-wide environment variable, so these tests never run beside
-/// another test class.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class AgentCentralManagementCollection
-{
-    public const string Name = "Agent central management data directory";
-}
-
-[Collection(AgentCentralManagementCollection.Name)]
+[Collection(CoreDataDirectoryCollection.Name)]
 public sealed class AgentCentralManagementTests : IDisposable
 {
     private const string KeyId = "policy-test";

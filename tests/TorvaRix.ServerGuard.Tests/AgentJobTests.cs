@@ -8,17 +8,7 @@ using TorvaRix.ServerGuard.Core;
 
 namespace TorvaRix.ServerGuard.Tests;
 
-/// <summary>
-/// The Agent's stores read the data directory from a process-wide environment variable, so these
-/// tests run alone.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class AgentDataDirectoryCollection
-{
-    public const string Name = "Agent data directory";
-}
-
-[Collection(AgentDataDirectoryCollection.Name)]
+[Collection(CoreDataDirectoryCollection.Name)]
 public sealed class AgentJobTests : IDisposable
 {
     private readonly string? _previous = Environment.GetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable);
