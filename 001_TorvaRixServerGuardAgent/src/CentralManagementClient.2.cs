@@ -17,22 +17,12 @@ internal sealed partial class CentralManagementClient
         return await response.Content.ReadFromJsonAsync<HeartbeatResponse>(JsonOptions, ct);
     }
 
-    /// <summary>204 means the organization has published no policy, which is null here.</summary>
-    internal async Task<SignedGuardPolicy?> GetPolicyAsync(ManagementRegistration registration, CancellationToken ct)
-    {
-        using var response = await SendAsync(registration, HttpMethod.Get, "policy", null, ct);
-        return response.StatusCode == HttpStatusCode.NoContent
-            ? null
-            : await response.Content.ReadFromJsonAsync<SignedGuardPolicy>(JsonOptions, ct);
-    }
+    /// <summary>Null when the organization has published no policy.</summary>
+    internal Task<SignedGuardPolicy?> GetPolicyAsync(ManagementRegistration registration, CancellationToken ct)
+        => GetOrNoneAsync<SignedGuardPolicy>(registration, "policy", ct);
 
-    internal async Task<DeviceAccountCommand?> GetNextAccountCommandAsync(ManagementRegistration registration, CancellationToken ct)
-    {
-        using var response = await SendAsync(registration, HttpMethod.Get, "account-commands/next", null, ct);
-        return response.StatusCode == HttpStatusCode.NoContent
-            ? null
-            : await response.Content.ReadFromJsonAsync<DeviceAccountCommand>(JsonOptions, ct);
-    }
+    internal Task<DeviceAccountCommand?> GetNextAccountCommandAsync(ManagementRegistration registration, CancellationToken ct)
+        => GetOrNoneAsync<DeviceAccountCommand>(registration, "account-commands/next", ct);
 
     internal async Task ReportAccountCommandAsync(ManagementRegistration registration, string commandId, DeviceAccountCommandResult result, CancellationToken ct)
     {

@@ -52,12 +52,14 @@ internal sealed partial class CentralManagementClient(ILogger<CentralManagementC
         }
     }
 
-    internal async Task<TrustedProcessRemediationCommand?> GetNextTrustedProcessRemediationAsync(ManagementRegistration registration, CancellationToken ct)
+    internal Task<TrustedProcessRemediationCommand?> GetNextTrustedProcessRemediationAsync(ManagementRegistration registration, CancellationToken ct)
+        => GetOrNoneAsync<TrustedProcessRemediationCommand>(registration, "trusted-process-remediations/next", ct);
+
+    /// <summary>204 means there is nothing to hand out, which is null here.</summary>
+    private async Task<T?> GetOrNoneAsync<T>(ManagementRegistration registration, string path, CancellationToken ct) where T : class
     {
-        using var response = await SendAsync(registration, HttpMethod.Get, "trusted-process-remediations/next", null, ct);
-        return response.StatusCode == HttpStatusCode.NoContent
-            ? null
-            : await response.Content.ReadFromJsonAsync<TrustedProcessRemediationCommand>(JsonOptions, ct);
+        using var response = await SendAsync(registration, HttpMethod.Get, path, null, ct);
+        return response.StatusCode == HttpStatusCode.NoContent ? null : await response.Content.ReadFromJsonAsync<T>(JsonOptions, ct);
     }
 
     internal async Task ReportTrustedProcessRemediationAsync(ManagementRegistration registration, string commandId, TrustedProcessRemediationResult result, CancellationToken ct)
