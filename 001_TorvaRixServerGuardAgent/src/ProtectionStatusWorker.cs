@@ -160,7 +160,7 @@ internal sealed class ProtectionStatusWorker(
         var remediationAttempted = false;
         // The stored remediation state is a one-shot operation outcome. Once policy is no
         // longer fully enforceable (Off, invalid envelope, or fail-closed expiration), clear
-        // that outcome so a later renewed Full policy can retry instead of reporting it forever.
+        // that outcome so a later renewed Enforce policy can retry instead of reporting it forever.
         if (defenderPolicy?.Mode != ProtectionManagementMode.Enforce)
         {
             DefenderRemediationStateStore.Clear();

@@ -158,7 +158,7 @@ public sealed class AgentCentralManagementTests : IDisposable
     }
 
     [Fact]
-    public async Task AccountCommandsOfTheWrongAlgorithmOrPastExpiryAreRefusedAndReported()
+    public async Task AccountCommandsOfAnotherActionTheWrongAlgorithmOrPastExpiryAreRefusedAndReported()
     {
         var registration = await RegisterAsync();
         var worker = Worker();
@@ -168,9 +168,10 @@ public sealed class AgentCentralManagementTests : IDisposable
         // A valid command whose password decrypts, stopped at the reset by a domain-qualified name,
         // so no real account is touched on any machine.
         _central.Reply("devices/account-commands/next", 200, Command("c3", encrypted, DeviceAccountCommandSecurity.Algorithm, DateTimeOffset.UtcNow.AddHours(1)) with { LocalUserName = @"CORP\admin" });
-        foreach (var id in new[] { "c1", "c2", "c3" }) _central.Reply($"devices/account-commands/{id}/result", 200, new { status = "accepted" });
+        _central.Reply("devices/account-commands/next", 200, Command("c4", encrypted, DeviceAccountCommandSecurity.Algorithm, DateTimeOffset.UtcNow.AddHours(1)) with { Action = "delete-user" });
+        foreach (var id in new[] { "c1", "c2", "c3", "c4" }) _central.Reply($"devices/account-commands/{id}/result", 200, new { status = "accepted" });
 
-        for (var i = 0; i < 3; i++) await worker.ProcessAccountCommandAsync(registration, CancellationToken.None);
+        for (var i = 0; i < 4; i++) await worker.ProcessAccountCommandAsync(registration, CancellationToken.None);
 
         var results = _central.Requests.Where(x => x.Path.EndsWith("/result"))
             .ToDictionary(x => x.Path.Split('/')[^2], x => JsonSerializer.Deserialize<DeviceAccountCommandResult>(x.Body, Web)!);
@@ -179,6 +180,8 @@ public sealed class AgentCentralManagementTests : IDisposable
         Assert.Equal(("rejected", "not-attempted"), (results["c2"].Status, results["c2"].PasswordResetStatus));
         Assert.Equal(("failed", "failed", "not-attempted"), (results["c3"].Status, results["c3"].PasswordResetStatus, results["c3"].LogoffStatus));
         Assert.Equal("로컬 사용자 이름이 올바르지 않습니다.", results["c3"].Detail);
+        Assert.Equal(("rejected", "not-attempted"), (results["c4"].Status, results["c4"].PasswordResetStatus));
+        Assert.Equal("지원하지 않는 계정 명령입니다: delete-user", results["c4"].Detail);
     }
 
     [Fact]
