@@ -10,22 +10,12 @@ namespace TorvaRix.ServerGuard.Tests;
 /// the data directory collection with the other tests that set it.
 /// </summary>
 [Collection(CoreDataDirectoryCollection.Name)]
-public sealed class AgentAuditPolicyTests : IDisposable
+public sealed class AgentAuditPolicyTests : DataDirectoryTests
 {
     private const string Logon = "{0CCE9215-69AE-11D9-BED3-505054503030}";
     private const string Logoff = "{0CCE9216-69AE-11D9-BED3-505054503030}";
     private const string FilteringConnection = "{0CCE9226-69AE-11D9-BED3-505054503030}";
     private static readonly DateTimeOffset Now = new(2026, 12, 15, 12, 0, 0, TimeSpan.Zero);
-    private readonly string? _previous = Environment.GetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable);
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "sg-auditpolicy-" + Guid.NewGuid().ToString("N"));
-
-    public AgentAuditPolicyTests() => Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _directory);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _previous);
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, true);
-    }
 
     [Fact]
     public void AuditpolReportIsReadByGuidInEnglishAndKorean()
@@ -100,7 +90,7 @@ public sealed class AgentAuditPolicyTests : IDisposable
 
         await worker.RunCycleAsync(CancellationToken.None);
 
-        Assert.True(File.Exists(Path.Combine(_directory, "audit-policy-state.json")));
+        Assert.True(File.Exists(Path.Combine(TestDirectory, "audit-policy-state.json")));
         var state = await WindowsAuditPolicyStateStore.LoadAsync();
         Assert.NotNull(state);
         Assert.Equal(("error", 0, 27, "Audit", "2026-12-01"), (state.Status, state.EnabledCount, state.RequiredCount, state.EffectiveMode, state.PolicyVersion));

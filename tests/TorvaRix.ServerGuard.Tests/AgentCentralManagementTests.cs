@@ -1,8 +1,4 @@
-using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -12,31 +8,28 @@ using TorvaRix.ServerGuard.Core;
 namespace TorvaRix.ServerGuard.Tests;
 
 [Collection(CoreDataDirectoryCollection.Name)]
-public sealed class AgentCentralManagementTests : IDisposable
+public sealed class AgentCentralManagementTests : DataDirectoryTests
 {
     private const string KeyId = "policy-test";
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
-    private readonly string? _previous = Environment.GetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable);
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "sg-agent-central-" + Guid.NewGuid().ToString("N"));
     private readonly LocalCentral _central = new();
     private readonly ECDsa _policyKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly string _publicKeyFile;
 
     public AgentCentralManagementTests()
     {
-        // The portable layout: the data directory is the State folder under the install root.
-        Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, Path.Combine(_root, "State"));
-        Directory.CreateDirectory(_root);
-        _publicKeyFile = Path.Combine(_root, "policy-public-key.pem");
+        // The portable layout: the data directory is the State folder under the install root (TestDirectory).
+        Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, Path.Combine(TestDirectory, "State"));
+        Directory.CreateDirectory(TestDirectory);
+        _publicKeyFile = Path.Combine(TestDirectory, "policy-public-key.pem");
         File.WriteAllText(_publicKeyFile, _policyKey.ExportSubjectPublicKeyInfoPem());
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _central.Dispose();
         _policyKey.Dispose();
-        Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _previous);
-        if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        base.Dispose();
     }
 
     [Fact]
@@ -44,7 +37,7 @@ public sealed class AgentCentralManagementTests : IDisposable
     {
         var registration = await RegisterAsync();
         await SecurityAlertOutbox.EnqueueAsync(new AgentSecurityAlert("critical", "제목", "본문"));
-        var updatePath = UpdateResultTelemetryStore.PathForPortableRoot(_root);
+        var updatePath = UpdateResultTelemetryStore.PathForPortableRoot(TestDirectory);
         await UpdateResultTelemetryStore.SaveAsync(new UpdateResultTelemetry("failed", "E1", "9.0.0", "download", "m", DateTimeOffset.UtcNow), updatePath);
         _central.Reply("devices/heartbeat", 200, new HeartbeatResponse("ok", Release("9.0.0"), ["10.0.0.5"]));
         _central.Reply("devices/alerts", 200, new { status = "accepted" });
@@ -243,60 +236,4 @@ public sealed class AgentCentralManagementTests : IDisposable
 
     private static DeviceAccountCommand Command(string id, string encrypted, string algorithm, DateTimeOffset expiresAt)
         => new(id, "reset-password", "storeadmin", encrypted, algorithm, "all", "key-" + id, DateTimeOffset.UtcNow, expiresAt);
-
-    /// <summary>
-    /// The central API answered on loopback: each request takes the next queued reply for its path
-    /// after "server-guard/", or 204 when none is queued.
-    /// </summary>
-    private sealed class LocalCentral : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private readonly ConcurrentDictionary<string, ConcurrentQueue<(int Status, string? Body)>> _replies = new();
-        private readonly ConcurrentQueue<(string Method, string Path, string Body, string? DeviceId, string? Authorization)> _requests = new();
-
-        public LocalCentral()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
-            _listener.Prefixes.Add(BaseUrl);
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        public string BaseUrl { get; }
-        public IReadOnlyList<(string Method, string Path, string Body, string? DeviceId, string? Authorization)> Requests => [.. _requests];
-
-        public void Reply(string path, int status, object? body = null)
-            => _replies.GetOrAdd(path, _ => new()).Enqueue((status, body is null ? null : JsonSerializer.Serialize(body, Web)));
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-                var path = context.Request.Url!.AbsolutePath;
-                using (var reader = new StreamReader(context.Request.InputStream))
-                    _requests.Enqueue((context.Request.HttpMethod, path, await reader.ReadToEndAsync(), context.Request.Headers["X-Device-Id"], context.Request.Headers["Authorization"]));
-                var key = path[(path.IndexOf("server-guard/", StringComparison.Ordinal) + "server-guard/".Length)..];
-                var (status, body) = _replies.TryGetValue(key, out var queue) && queue.TryDequeue(out var reply) ? reply : (204, null);
-                context.Response.StatusCode = status;
-                if (body is not null)
-                {
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
-                }
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose()
-        {
-            if (_listener.IsListening) _listener.Stop();
-            _listener.Close();
-        }
-    }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -9,26 +7,15 @@ using TorvaRix.ServerGuard.Core;
 namespace TorvaRix.ServerGuard.Tests;
 
 [Collection(CoreDataDirectoryCollection.Name)]
-public sealed class AgentJobTests : IDisposable
+public sealed class AgentJobTests : DataDirectoryTests
 {
-    private readonly string? _previous = Environment.GetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable);
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "sg-agent-" + Guid.NewGuid().ToString("N"));
-
-    public AgentJobTests() => Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _directory);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _previous);
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, true);
-    }
-
     [Fact]
     public async Task StatusCollectionWritesTheSnapshotFromStateFilesAndReportsWindowsPartsItCannotRead()
     {
         var now = DateTimeOffset.UtcNow;
         await RansomwareProtectionStateStore.SaveAsync(new RansomwareProtectionState("protected", ["/data/ELVATRO"], 0, now, null, "ok"));
-        Directory.CreateDirectory(_directory);
-        await File.WriteAllTextAsync(Path.Combine(_directory, "temporary-blocks.json"), JsonSerializer.Serialize(new[]
+        Directory.CreateDirectory(TestDirectory);
+        await File.WriteAllTextAsync(Path.Combine(TestDirectory, "temporary-blocks.json"), JsonSerializer.Serialize(new[]
         {
             new TemporaryIpBlock("203.0.113.7", now, now.AddHours(1), 10, "rule", RuleVerified: false),
         }));
@@ -40,7 +27,7 @@ public sealed class AgentJobTests : IDisposable
 
         var snapshot = await ProtectionStatusSnapshotStore.LoadAsync();
         Assert.NotNull(snapshot);
-        Assert.Equal(Path.Combine(_directory, "protection-status.json"), ProtectionStatusSnapshotStore.DefaultPath);
+        Assert.Equal(Path.Combine(TestDirectory, "protection-status.json"), ProtectionStatusSnapshotStore.DefaultPath);
         Assert.Equal(("normal", "critical", "warning"), (snapshot.Ransomware.Status, snapshot.IpBlocking.Status, snapshot.AlertOutbox.Status));
         Assert.Equal("critical", snapshot.OverallStatus);
         // Off Windows the firewall read cannot start and Defender is unavailable: both are reported,
@@ -53,25 +40,13 @@ public sealed class AgentJobTests : IDisposable
     [Fact]
     public async Task ConfirmedProblemAlertGoesThroughTheOutboxToTheCentralApi()
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var received = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            using var reader = new StreamReader(context.Request.InputStream);
-            var body = await reader.ReadToEndAsync();
-            var request = (context.Request.Url!.AbsolutePath, context.Request.Headers["X-Device-Id"], context.Request.Headers["Authorization"], body);
-            context.Response.StatusCode = 200;
-            context.Response.Close();
-            return request;
-        });
+        using var central = new LocalCentral();
+        central.Reply("devices/alerts", 200);
         // DPAPI exists on Windows and, off Windows, through the ProtectedData stand-in. Without
         // either the credential cannot be unprotected and the alert must stay queued.
         string? credential = null;
         try { credential = DeviceCredentialProtection.Protect("device-secret"); } catch (PlatformNotSupportedException) { }
-        var registration = new ManagementRegistration($"http://127.0.0.1:{port}", "org", "device-1", "server", "fp",
+        var registration = new ManagementRegistration(central.BaseUrl, "org", "device-1", "server", "fp",
             credential ?? Convert.ToBase64String("not-protected"u8.ToArray()), DateTimeOffset.UtcNow);
         var component = new ProtectionComponentSnapshot("firewall", "critical", "규칙 불완전", DateTimeOffset.UtcNow, "1/3");
 
@@ -84,7 +59,7 @@ public sealed class AgentJobTests : IDisposable
             Assert.Equal(("critical", 1), (pending.Alert.Severity, pending.Attempts));
             return;
         }
-        var (path, deviceId, authorization, json) = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        var (_, path, json, deviceId, authorization) = Assert.Single(central.Requests);
         Assert.Equal(("/api/v1/server-guard/devices/alerts", "device-1", "Bearer device-secret"), (path, deviceId, authorization));
         using var document = JsonDocument.Parse(json);
         Assert.True(Guid.TryParseExact(document.RootElement.GetProperty("deliveryId").GetString(), "N", out _));
@@ -106,14 +81,5 @@ public sealed class AgentJobTests : IDisposable
         var trusted = await provider.EvaluateAsync(@"E:\ELVATRO\Su-Patch\SU-Patch.exe", hash.ToLowerInvariant());
         Assert.Equal((true, "rule-1"), (trusted.Trusted, trusted.RuleId));
         Assert.False((await provider.EvaluateAsync(@"D:\ELVATRO\Su-Patch\SU-Patch.exe", new string('0', 64))).Trusted);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

@@ -16,20 +16,29 @@ public sealed class CoreDataDirectoryCollection
     public const string Name = "TORVARIX_SERVERGUARD_DATA_DIRECTORY";
 }
 
-[Collection(CoreDataDirectoryCollection.Name)]
-public sealed class CoreStoreTests : IDisposable
+/// <summary>
+/// Each test gets a fresh temporary data directory; the variable's earlier value comes back after.
+/// Each subclass names the data directory collection itself.
+/// </summary>
+public abstract class DataDirectoryTests : IDisposable
 {
-    private static readonly DateTimeOffset Now = new(2026, 12, 15, 12, 0, 0, TimeSpan.Zero);
     private readonly string? _previous = Environment.GetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable);
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "sg-core-" + Guid.NewGuid().ToString("N"));
 
-    public CoreStoreTests() => Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _directory);
+    protected DataDirectoryTests() => Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, TestDirectory);
 
-    public void Dispose()
+    protected string TestDirectory { get; } = Path.Combine(Path.GetTempPath(), "sg-test-" + Guid.NewGuid().ToString("N"));
+
+    public virtual void Dispose()
     {
         Environment.SetEnvironmentVariable(ManagementRegistrationStore.DataDirectoryEnvironmentVariable, _previous);
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, true);
+        if (Directory.Exists(TestDirectory)) Directory.Delete(TestDirectory, true);
     }
+}
+
+[Collection(CoreDataDirectoryCollection.Name)]
+public sealed class CoreStoreTests : DataDirectoryTests
+{
+    private static readonly DateTimeOffset Now = new(2026, 12, 15, 12, 0, 0, TimeSpan.Zero);
 
     [Fact]
     public async Task AlertOutboxKeepsAlertsUntilDeliveredAndCountsFailedAttempts()
@@ -45,7 +54,7 @@ public sealed class CoreStoreTests : IDisposable
 
         var left = Assert.Single(await Outbox.LoadAsync());
         Assert.Equal((first.Id, 2, "timeout"), (left.Id, left.Attempts, left.LastError));
-        Assert.Equal(Path.Combine(_directory, "security-alert-outbox.json"), Outbox.DefaultPath);
+        Assert.Equal(Path.Combine(TestDirectory, "security-alert-outbox.json"), Outbox.DefaultPath);
     }
 
     [Theory]
@@ -108,7 +117,7 @@ public sealed class CoreStoreTests : IDisposable
     [InlineData("[{\"deliveryId\":\"d\",\"eventType\":\"created\",\"evidenceId\":\"e\",\"processPath\":\"enc.exe\"}]")]
     public async Task UnreadableEvidenceIsNeverDiscarded(string content)
     {
-        Directory.CreateDirectory(_directory);
+        Directory.CreateDirectory(TestDirectory);
         await File.WriteAllTextAsync(Evidence.DefaultPath, content);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => Evidence.LoadAsync());
@@ -119,7 +128,7 @@ public sealed class CoreStoreTests : IDisposable
     [Fact]
     public async Task FullEvidenceOutboxRefusesNewEvidence()
     {
-        Directory.CreateDirectory(_directory);
+        Directory.CreateDirectory(TestDirectory);
         await File.WriteAllTextAsync(Evidence.DefaultPath,
             JsonSerializer.Serialize(Enumerable.Range(0, 10_000).Select(i => Created("d" + i))));
 
@@ -136,7 +145,7 @@ public sealed class CoreStoreTests : IDisposable
         await ManagementRegistrationStore.SaveAsync(registration);
         Assert.Equal(registration, await ManagementRegistrationStore.LoadAsync());
 
-        var elsewhere = Path.Combine(_directory, "other", "management.json");
+        var elsewhere = Path.Combine(TestDirectory, "other", "management.json");
         await Assert.ThrowsAsync<InvalidDataException>(() => ManagementRegistrationStore.SaveAsync(registration with { ProtectedDeviceCredential = "SGI_manual-token" }, elsewhere));
         await Assert.ThrowsAsync<InvalidDataException>(() => ManagementRegistrationStore.SaveAsync(registration with { ProtectedDeviceCredential = " " }, elsewhere));
         Assert.False(Directory.Exists(Path.GetDirectoryName(elsewhere)));
