@@ -486,6 +486,8 @@ internal sealed class AuditDefenseWorker(ILogger<AuditDefenseWorker> logger, Cen
 
             if (record.Id == 4776)
             {
+                // A zero status is a successful validation, which is neither context nor a failure.
+                if (status?.Trim() is "0" or "0x0") continue;
                 // Credential validation lends context to a matching logon
                 // failure by account and Windows status. When the workstation
                 // field holds an address it is also counted as a network failure.

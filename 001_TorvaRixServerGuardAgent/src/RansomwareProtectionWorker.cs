@@ -129,7 +129,9 @@ internal sealed class RansomwareProtectionWorker : BackgroundService
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
             catch (Exception ex) { _logger.LogError(ex, "Ransomware protection cycle failed."); }
-            await Task.Delay(SupplementalAuditInterval, stoppingToken);
+            // A stop during the pause still reaches the watcher disposal below.
+            try { await Task.Delay(SupplementalAuditInterval, stoppingToken); }
+            catch (OperationCanceledException) { break; }
         }
         foreach (FileSystemWatcher watcher in _watchers) watcher.Dispose();
     }
@@ -222,21 +224,24 @@ internal sealed class RansomwareProtectionWorker : BackgroundService
             fields.TryGetValue("ProcessName", out string? processPath);
             fields.TryGetValue("ProcessId", out string? processIdText);
             int processId = ParseProcessId(processIdText);
-            await HandleCanaryAccessAsync(folders, objectName, processPath, processId, ct);
+            // A failed handling is read again in the next cycle instead of counting as seen.
+            try { await HandleCanaryAccessAsync(folders, objectName, processPath, processId, ct); }
+            catch { _seenAuditRecords.Remove(id); throw; }
         }
     }
 
     private async Task HandleCanaryAccessAsync(string[] folders, string canary, string? processPath, int processId, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(processPath) || IsAllowedByName(processPath)) return;
+        // A process that has already exited (or whose PID now belongs to another program) is not
+        // killed, but its executable is still quarantined and reported.
         bool liveProcessMatches = VerifyLiveProcess(processId, processPath);
-        if (!liveProcessMatches) return;
         string sha = await HashAsync(processPath, ct);
         // Resolve the complete policy decision before applying any process
         // termination or firewall enforcement.
         if (await IsTrustedProcessAsync(processPath, sha, ct)) return;
         bool terminated = false;
-        if (_options.TerminateOnCanaryAccess)
+        if (_options.TerminateOnCanaryAccess && liveProcessMatches)
         {
             using Process process = Process.GetProcessById(processId);
             process.Kill(entireProcessTree: true);
