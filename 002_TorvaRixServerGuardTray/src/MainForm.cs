@@ -253,7 +253,7 @@ internal sealed partial class MainForm : Form
         _ => "아래 원시 로그의 시각과 오류를 확인한 뒤 보호 진단을 다시 실행하세요."
     };
 
-    private static IReadOnlyList<string> ReadDiagnosticLogLines(ProtectionComponentSnapshot? component)
+    internal static IReadOnlyList<string> ReadDiagnosticLogLines(ProtectionComponentSnapshot? component)
     {
         // A null component, or any key not listed here, falls back to general collection messages.
         var keywords = component?.Key switch
@@ -270,9 +270,9 @@ internal sealed partial class MainForm : Form
         var directory = ProductLogPaths.LogDirectory;
         if (!Directory.Exists(directory)) return Array.Empty<string>();
         // The newest five agent logs, by write time, contribute their last 2500 lines each, and
-        // matching is case-insensitive. The files are joined newest first, and the final 120
-        // matches of that sequence are kept.
-        return Directory.GetFiles(directory, "agent-*.log").OrderByDescending(File.GetLastWriteTimeUtc).Take(5)
+        // matching is case-insensitive. The files are joined oldest first, so the final 120
+        // matches of that sequence are the most recent ones.
+        return Directory.GetFiles(directory, "agent-*.log").OrderByDescending(File.GetLastWriteTimeUtc).Take(5).Reverse()
             .SelectMany(path => TailLines(path, 2500))
             .Where(line => keywords.Any(keyword => line.Contains(keyword, StringComparison.OrdinalIgnoreCase)))
             .TakeLast(120)

@@ -298,8 +298,8 @@ internal sealed class TrayContext : ApplicationContext
     {
         await RunElevatedAgentCommandAsync(Path.Combine(AppContext.BaseDirectory,
             "TorvaRix.ServerGuard.Uninstall.exe"), "--start-agent-service", "TorvaRixServerGuardAgent");
-        // RunAsync does not check exit codes, so a failing sc.exe stop or start raises no error
-        // here. Only the elevated helper's exit code is checked.
+        // RunAsync throws on a nonzero exit code, so a failing sc.exe stop or start (no rights, or
+        // still stop-pending) is shown by RunGuardedAsync instead of the completion message.
         await RunAsync("sc.exe", ["stop", "TorvaRixServerGuardAgent"]);
         // sc.exe stop returns once the stop request is sent. The pause gives the service time to
         // stop before start is requested.
@@ -483,6 +483,7 @@ internal sealed class TrayContext : ApplicationContext
         foreach (var arg in args) p.StartInfo.ArgumentList.Add(arg);
         p.Start();
         await p.WaitForExitAsync();
+        if (p.ExitCode != 0) throw new InvalidOperationException($"{file} {string.Join(" ", args)} 실패: {p.ExitCode}");
     }
 
     private static void OpenLogs()

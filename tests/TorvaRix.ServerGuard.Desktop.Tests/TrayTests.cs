@@ -184,4 +184,29 @@ public sealed class StatusWindowRuleTests
         Assert.Equal("● 보호 상태 갱신 중단", ProtectionStatusPresentation.OverallTitle("normal", "critical"));
         Assert.Equal("● 보호 조치 필요", ProtectionStatusPresentation.OverallTitle("critical", "warning"));
     }
+
+    [Fact]
+    public void DiagnosticLogKeepsTheMostRecentMatches()
+    {
+        var logs = ProductLogPaths.LogDirectory;
+        Directory.CreateDirectory(logs);
+        var files = new[] { 13, 14, 15 }.Select(day => Path.Combine(logs, $"agent-202612{day}.log")).ToArray();
+        try
+        {
+            for (var day = 0; day < files.Length; day++)
+            {
+                File.WriteAllLines(files[day], Enumerable.Range(1, 100).Select(line => $"Protection status collection {13 + day}-{line}"));
+                File.SetLastWriteTimeUtc(files[day], Now.UtcDateTime.AddDays(day));
+            }
+
+            var lines = MainForm.ReadDiagnosticLogLines(null);
+
+            Assert.Equal(120, lines.Count);
+            Assert.Equal(("Protection status collection 14-81", "Protection status collection 15-100"), (lines[0], lines[119]));
+        }
+        finally
+        {
+            foreach (var file in files) File.Delete(file);
+        }
+    }
 }
