@@ -201,10 +201,10 @@ internal static class PortableInstallationWorkflow
                 WriteSetupProgress(install, "complete", establishedInPlaceUpdate);
                 // Service watchdog is the non-interactive control plane. The tray is an
                 // optional interactive UI and must never decide whether setup succeeds.
-                if (serviceExisted)
+                if (establishedInPlaceUpdate)
                 {
-                    // When the service existed before, tray registration is left as it was and
-                    // setup ends here.
+                    // An established in-place update leaves the tray registration as it was and
+                    // ends here; a move to another folder registers and starts the tray again.
                     break;
                 }
                 await RegisterAndStartTrayBestEffortAsync(trayPath, stateDirectory, logDirectory, cancellationToken);
@@ -772,9 +772,10 @@ internal static class PortableInstallationWorkflow
                     "auto",
                 },
                 CancellationToken.None);
+            // Registered with the restored launcher's own version, not this setup's.
             PortableProductRegistration.Register(
                 root,
-                Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0");
+                AssemblyName.GetAssemblyName(Path.Combine(root, PortableFile)).Version?.ToString(3) ?? "1.0.0");
             var previousSetup = Path.Combine(root, PortableSetupFile);
             if (File.Exists(previousSetup))
             {
