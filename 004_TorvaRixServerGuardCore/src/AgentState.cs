@@ -99,7 +99,8 @@ public static class ClientSecretStorageGuard
 
     /// <summary>
     /// Only scalar values that sit under at least one property are judged, and each is judged by
-    /// its nearest property name. Root scalars and root arrays are never rejected.
+    /// its nearest property name and every enclosing one. Root scalars and root arrays are never
+    /// rejected.
     /// </summary>
     public static void ValidateNode(JsonElement node, string path, string[] ancestorKeys)
     {
@@ -150,7 +151,7 @@ public static class ClientSecretStorageGuard
             }
 
             var propertyName = path.Split('.').LastOrDefault() ?? string.Empty;
-            if (ContainsForbiddenKey(propertyName))
+            if (ContainsForbiddenKey(propertyName) || ancestorKeys.Any(ContainsForbiddenKey))
             {
                 throw new InvalidDataException($"Sensitive key detected in client local file: {path}");
             }

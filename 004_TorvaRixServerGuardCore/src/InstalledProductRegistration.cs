@@ -33,8 +33,9 @@ public static class InstalledProductRegistration
         // The quotes keep install paths that contain spaces in one piece.
         key.SetValue("UninstallString", $"\"{uninstaller}\" --uninstall", RegistryValueKind.String);
         key.SetValue("QuietUninstallString", $"\"{uninstaller}\" --uninstall --quiet", RegistryValueKind.String);
+        // No Change or Repair handler is registered, so both actions are hidden.
         key.SetValue("NoModify", 1, RegistryValueKind.DWord);
-        key.SetValue("NoRepair", 0, RegistryValueKind.DWord);
+        key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
     }
 
     /// <summary>

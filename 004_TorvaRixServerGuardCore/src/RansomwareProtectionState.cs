@@ -25,9 +25,10 @@ public static class RansomwareProtectionStateStore
     public static async Task<RansomwareProtectionState?> LoadAsync(CancellationToken ct = default)
     {
         if (!File.Exists(DefaultPath)) return null;
-        // Corrupt or unreadable content gives null, the same as a missing file.
+        // Corrupt or unreadable content gives null, the same as a missing file; cancellation is
+        // passed on.
         try { return JsonSerializer.Deserialize<RansomwareProtectionState>(await File.ReadAllTextAsync(DefaultPath, ct), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); }
-        catch { return null; }
+        catch (Exception exception) when (exception is not OperationCanceledException) { return null; }
     }
 }
 
@@ -41,9 +42,11 @@ public static class QuarantinedProcessStore
     public static async Task<IReadOnlyList<QuarantinedProcess>> LoadAsync(CancellationToken ct = default)
     {
         if (!File.Exists(DefaultPath)) return Array.Empty<QuarantinedProcess>();
-        // A file holding the JSON literal null gives an empty list, not null.
+        // A file holding the JSON literal null gives an empty list, not null. Only corrupt content
+        // reads as empty: a locked or unreadable file and cancellation are passed on, so no caller
+        // saves an empty list over the records.
         try { return JsonSerializer.Deserialize<List<QuarantinedProcess>>(await File.ReadAllTextAsync(DefaultPath, ct), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []; }
-        catch { return Array.Empty<QuarantinedProcess>(); }
+        catch (JsonException) { return Array.Empty<QuarantinedProcess>(); }
     }
 
     /// <summary>
@@ -70,8 +73,9 @@ public static class TrustedProcessRemediationStateStore
     public static async Task<IReadOnlyList<CompletedTrustedProcessRemediation>> LoadAsync(CancellationToken ct = default)
     {
         if (!File.Exists(DefaultPath)) return Array.Empty<CompletedTrustedProcessRemediation>();
+        // As with the quarantine records, only corrupt content reads as empty.
         try { return JsonSerializer.Deserialize<List<CompletedTrustedProcessRemediation>>(await File.ReadAllTextAsync(DefaultPath, ct), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []; }
-        catch { return Array.Empty<CompletedTrustedProcessRemediation>(); }
+        catch (JsonException) { return Array.Empty<CompletedTrustedProcessRemediation>(); }
     }
 
     public static async Task SaveAsync(IEnumerable<CompletedTrustedProcessRemediation> entries, CancellationToken ct = default)

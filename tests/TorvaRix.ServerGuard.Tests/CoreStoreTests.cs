@@ -152,6 +152,13 @@ public sealed class CoreStoreTests : DataDirectoryTests
 
         await File.WriteAllTextAsync(ManagementRegistrationStore.DefaultPath, JsonSerializer.Serialize(registration with { ProtectedDeviceCredential = "plain-credential" }));
         await Assert.ThrowsAsync<InvalidDataException>(() => ManagementRegistrationStore.LoadAsync());
+
+        // A plainly named value under a secret-named object is rejected; under the allowed key it is not.
+        var local = Path.Combine(TestDirectory, "local.json");
+        await File.WriteAllTextAsync(local, "{\"protectedDeviceCredential\": {\"data\": \"AAAA\"}, \"deviceId\": \"d\"}");
+        ClientSecretStorageGuard.EnsureNoPlainSecretKeys(local);
+        await File.WriteAllTextAsync(local, "{\"password\": {\"value\": \"plain\"}}");
+        Assert.Throws<InvalidDataException>(() => ClientSecretStorageGuard.EnsureNoPlainSecretKeys(local));
     }
 
     // A corrupt file reads as no record instead of failing the reader.
@@ -178,6 +185,28 @@ public sealed class CoreStoreTests : DataDirectoryTests
         Assert.Equal(expected, await load());
         await File.WriteAllTextAsync(path, "{ corrupt");
         Assert.Null(await load());
+    }
+
+    // Only corrupt content reads as empty: a cancelled load or a locked file is passed on, so no
+    // caller saves an empty list over the quarantine or remediation records.
+    [Fact]
+    public async Task RansomwareRecordsAreNotReadAsEmptyWhenCancelledOrLocked()
+    {
+        await QuarantinedProcessStore.SaveAsync([new("q1", @"C:\x.exe", "AB", 4, "r", Now, "rule", true)]);
+        await TrustedProcessRemediationStateStore.SaveAsync([new("k1", "c1", Now)]);
+        await RansomwareProtectionStateStore.SaveAsync(new("protected", [], 0, Now, null, ""));
+        var cancelled = new CancellationToken(true);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => QuarantinedProcessStore.LoadAsync(cancelled));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => TrustedProcessRemediationStateStore.LoadAsync(cancelled));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => RansomwareProtectionStateStore.LoadAsync(cancelled));
+        using (File.Open(QuarantinedProcessStore.DefaultPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        using (File.Open(TrustedProcessRemediationStateStore.DefaultPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            await Assert.ThrowsAsync<IOException>(() => QuarantinedProcessStore.LoadAsync());
+            await Assert.ThrowsAsync<IOException>(() => TrustedProcessRemediationStateStore.LoadAsync());
+        }
+        Assert.Equal("q1", Assert.Single(await QuarantinedProcessStore.LoadAsync()).Id);
     }
 
     private static (Func<Task>, Func<Task<string?>>, string, string) S(Func<Task> save, Func<Task<string?>> load, string path, string expected) => (save, load, path, expected);
