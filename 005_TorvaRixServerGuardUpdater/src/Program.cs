@@ -144,8 +144,8 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
                 try
                 {
                     await Run("sc.exe", ["stop", ServiceName]);
-                    // This is a fixed pause, not a wait for the agent process to exit.
-                    await Task.Delay(1000);
+                    // The backup is copied only once the agent process has exited and released its files.
+                    await WaitForProcessExitAsync("TorvaRix.ServerGuard.Agent", TimeSpan.FromSeconds(30));
                     foreach (var source in Directory.GetFiles(backup))
                     {
                         File.Copy(source, Path.Combine(installDirectory, Path.GetFileName(source)), true);
