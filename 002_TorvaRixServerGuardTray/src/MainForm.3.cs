@@ -6,7 +6,8 @@ namespace TorvaRix.ServerGuard.Tray;
 internal sealed partial class MainForm : Form
 {
     /// <summary>
-    /// Missing or unreadable stores fall back to defaults below, so the panel always renders.
+    /// Missing or corrupt stores fall back to defaults below, so the panel renders; a locked
+    /// quarantine file fails this refresh, and the next one reads it.
     /// </summary>
     private async Task RefreshDefenseAsync()
     {
