@@ -16,11 +16,11 @@ version=${2:-1.0.0}
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
 publish() { dotnet publish "$1" -c Release -p:Version="$version" -o "$work/$2" "${@:3}" >/dev/null; }
-publish 006_Portable/TorvaRix.ServerGuard.Portable.csproj portable
-publish 003_TorvaRixServerGuardSetup/TorvaRix.ServerGuard.Setup.csproj setup
-publish 002_TorvaRixServerGuardTray/TorvaRix.ServerGuard.Tray.csproj tray
-publish 005_TorvaRixServerGuardUpdater/TorvaRix.ServerGuard.Updater.csproj updater
-publish 001_TorvaRixServerGuardAgent/TorvaRix.ServerGuard.Agent.csproj agent \
+publish TorvaRix.ServerGuard.Portable/TorvaRix.ServerGuard.Portable.csproj portable
+publish TorvaRix.ServerGuard.Setup/TorvaRix.ServerGuard.Setup.csproj setup
+publish TorvaRix.ServerGuard.Tray/TorvaRix.ServerGuard.Tray.csproj tray
+publish TorvaRix.ServerGuard.Updater/TorvaRix.ServerGuard.Updater.csproj updater
+publish TorvaRix.ServerGuard.Agent/TorvaRix.ServerGuard.Agent.csproj agent \
   -r linux-x64 --self-contained false -p:PublishSingleFile=true
 
 rm -rf "$out"
