@@ -1,8 +1,8 @@
 namespace TorvaRix.ServerGuard.Core;
 
 /// <summary>
-/// Whether the shared local TorvaRix LSP broker is selected or merely optional.
-/// Enforcement repairs registration; audit reports absence without changing machine-wide winsock state.
+/// Whether the guard policy acts or only watches. Enforce blocks and repairs; audit reports what it
+/// finds without changing machine-wide state.
 /// </summary>
 public enum EnforcementMode
 {

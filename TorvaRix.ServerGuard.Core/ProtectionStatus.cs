@@ -29,7 +29,7 @@ public enum ProtectionManagementMode
 /// <summary>
 /// Stable component health values used by local snapshots, API responses, and dashboard policy.
 /// Critical must be reserved for states that indicate the selected integration has failed or disappeared;
-/// optional gaps such as an absent LSP remain warning or informational, never emergency.
+/// optional gaps remain warning or informational, never emergency.
 /// </summary>
 public static class ProtectionComponentStates
 {
