@@ -53,7 +53,7 @@ internal sealed record IpBlockWriteProbe(DateTimeOffset CheckedAt, bool Succeede
 /// <summary>
 /// What the native Windows Firewall read found for the required file sharing rules.
 /// </summary>
-internal sealed record NativeFirewallShadowSnapshot(FirewallRuntimeState Runtime, int MatchingRuleShapes, int ValidRules);
+internal sealed record NativeFirewallShadowSnapshot(FirewallRuntimeState Runtime, int MatchingRuleShapes, int FoundRules);
 
 /// <summary>
 /// Status is native (only the native read succeeded), matched, mismatch or error.

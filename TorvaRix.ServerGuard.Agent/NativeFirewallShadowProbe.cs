@@ -34,7 +34,7 @@ internal static class NativeFirewallShadowProbe
             dynamic dynamicPolicy = policy;
             rules = dynamicPolicy.Rules;
             dynamic dynamicRules = rules;
-            int valid = 0;
+            int found = 0;
             int matches = 0;
             foreach (var required in ExternalFileSharingFirewallWorker.RequiredRules)
             {
@@ -44,7 +44,7 @@ internal static class NativeFirewallShadowProbe
                     rule = dynamicRules.Item(required.Name);
                     // A missing rule counts toward neither total.
                     if (rule is null) continue;
-                    valid++;
+                    found++;
                     dynamic dynamicRule = rule;
                     var enabled = (bool)dynamicRule.Enabled;
                     var direction = (int)dynamicRule.Direction;
@@ -60,7 +60,7 @@ internal static class NativeFirewallShadowProbe
                 }
                 catch (COMException)
                 {
-                    // If a property read fails after valid++, the rule still counts as found but
+                    // If a property read fails after found++, the rule still counts as found but
                     // not as matching.
                     continue;
                 }
@@ -73,16 +73,16 @@ internal static class NativeFirewallShadowProbe
             var firewallRegistryStart = (int?)Registry.GetValue(
                 @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\MpsSvc",
                 "Start", null);
-            var runtimeActive = service.Status == ServiceControllerStatus.Running;
+            var serviceRunning = service.Status == ServiceControllerStatus.Running;
             var domain = (bool)dynamicPolicy.FirewallEnabled[DomainProfile];
             var privateProfile = (bool)dynamicPolicy.FirewallEnabled[PrivateProfile];
             var publicProfile = (bool)dynamicPolicy.FirewallEnabled[PublicProfile];
-            var runtime = new FirewallRuntimeState(runtimeActive, domain,
+            var runtime = new FirewallRuntimeState(serviceRunning, domain,
                 privateProfile, publicProfile, firewallRegistryStart switch
                 {
                     2 => "Auto", 3 => "Manual", 4 => "Disabled", _ => "Unknown"
                 });
-            return new NativeFirewallShadowSnapshot(runtime, matches, valid);
+            return new NativeFirewallShadowSnapshot(runtime, matches, found);
             }
             finally
             {

@@ -442,10 +442,10 @@ internal sealed class RansomwareProtectionWorker : BackgroundService
             List<QuarantinedProcess> matched = [];
             foreach (QuarantinedProcess entry in candidates)
             {
-                TrustedProcessEvaluation policy =
+                TrustedProcessEvaluation evaluation =
                     await _activePolicy.EvaluateAsync(entry.ProcessPath, entry.Sha256, ct: ct);
-                if (policy.Trusted
-                    && policy.RuleId.Equals(command.RuleId, StringComparison.OrdinalIgnoreCase))
+                if (evaluation.Trusted
+                    && evaluation.RuleId.Equals(command.RuleId, StringComparison.OrdinalIgnoreCase))
                     matched.Add(entry);
             }
             bool releaseFirewall = command.Action is "release-firewall" or "release-both";

@@ -159,7 +159,7 @@ internal sealed class TrayWatchdogWorker(ILogger<TrayWatchdogWorker> logger) : B
                     CreateNoWindow = true
                 }
             };
-            foreach (var argument in new[] { "/Run", "/TN", "TorvaRix Server Guard Portable Tray" })
+            foreach (var argument in new[] { "/Run", "/TN", PortableServiceRegistration.TrayTaskName })
             {
                 process.StartInfo.ArgumentList.Add(argument);
             }

@@ -7,7 +7,7 @@ using TorvaRix.ServerGuard.Core;
 namespace TorvaRix.ServerGuard.Tests;
 
 [Collection(CoreDataDirectoryCollection.Name)]
-public sealed class AgentJobTests : DataDirectoryTests
+public sealed class AgentProtectionTests : DataDirectoryTests
 {
     [Fact]
     public async Task StatusCollectionWritesTheSnapshotFromStateFilesAndReportsWindowsPartsItCannotRead()
