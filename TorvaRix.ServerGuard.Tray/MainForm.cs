@@ -41,7 +41,6 @@ internal sealed partial class MainForm : Form
               "우클릭 메뉴에서 Agent 서비스를 다시 시작한 뒤 새로고침해 주세요."
             : "설치 등록 정보가 없습니다.\n" +
               "Setup을 다시 실행하거나 설치 복구를 진행해 주세요.";
-        var detailedCentralState = display.CentralText;
         var users = _runtime?.InteractiveUsers is { Count: > 0 } ? string.Join(", ", _runtime.InteractiveUsers) : "없음";
         var unauthorizedUsers = _runtime?.UnauthorizedInteractiveUsers is { Count: > 0 }
             ? string.Join(", ", _runtime.UnauthorizedInteractiveUsers) : "없음";
@@ -50,7 +49,7 @@ internal sealed partial class MainForm : Form
             : $"PC: {_runtime.MachineName}\n앱 버전: {_runtime.AppVersion}\n" +
               $"정책: {_runtime.PolicyVersion} ({mode})\n" +
               $"로컬 보호 서비스: {(serviceOnline ? "실행 중" : "중지됨")}\n" +
-              $"중앙 연결: {detailedCentralState}\n" +
+              $"중앙 연결: {display.CentralText}\n" +
               $"마지막 중앙 연결: {_runtime.LastConnectedAt?.ToLocalTime():yyyy-MM-dd HH:mm:ss}\n" +
               $"현재 로그인: {users}\n미승인 로그인: {unauthorizedUsers}\n" +
               $"최근 오류: {_runtime.LastError ?? "없음"}";
@@ -117,14 +116,14 @@ internal sealed partial class MainForm : Form
             _diagnosticStatus.Text = ProtectionStatusPresentation.OverallTitle(overallStatus, freshnessStatus);
             _diagnosticStatus.ForeColor = overallStatus switch { "normal" => StatusNormal, "warning" => StatusWarning, _ => StatusCritical };
             var components = new[] { snapshot.AuditPolicy, snapshot.IpBlocking, snapshot.Ransomware, snapshot.Firewall, snapshot.AlertOutbox, snapshot.Defender, snapshot.Rdp }.Where(component => component is not null).Cast<ProtectionComponentSnapshot>().ToArray();
-            var enabled = components.Count(x => x.Status == "normal");
+            var normal = components.Count(x => x.Status == "normal");
             // Freshness is counted as one extra item in the warning or critical total, so the
             // counts can add up to one more than the number of components.
             var warning = components.Count(x => x.Status == "warning") + (freshnessStatus == "warning" ? 1 : 0);
             // Anything that is neither "normal" nor "warning" counts as critical, including
             // unrecognised statuses. For example, 7 components with 4 normal, 2 warning and 1
             // other give 1, and a critical freshness makes it 2.
-            var critical = components.Length - enabled - components.Count(x => x.Status == "warning") + (freshnessStatus == "critical" ? 1 : 0);
+            var critical = components.Length - normal - components.Count(x => x.Status == "warning") + (freshnessStatus == "critical" ? 1 : 0);
             _diagnosticComponents = ProtectionStatusPresentation.OrderForDisplay(components).ToArray();
             var lines = _diagnosticComponents.Select(ProtectionStatusPresentation.FormatComponent).ToArray();
             var age = freshNow - snapshot.CheckedAt;
@@ -137,7 +136,7 @@ internal sealed partial class MainForm : Form
                 "critical" => $"\n[조치 필요] 진단 갱신: 마지막 진단 후 {minutes}분이 지났습니다. Service 실행 상태와 Agent 로그를 확인하세요.",
                 _ => string.Empty
             };
-            SetDiagnosticSummary(critical, warning, enabled, $"마지막 진단 완료: {snapshot.CheckedAt.ToLocalTime():yyyy-MM-dd HH:mm:ss}", freshnessLine, lines);
+            SetDiagnosticSummary(critical, warning, normal, $"마지막 진단 완료: {snapshot.CheckedAt.ToLocalTime():yyyy-MM-dd HH:mm:ss}", freshnessLine, lines);
         }
         catch (Exception error)
         {
@@ -285,7 +284,7 @@ internal sealed partial class MainForm : Form
         if (state is null)
         {
             _auditPolicyInfo.Text = "Agent가 감사정책을 아직 점검하지 않았습니다.";
-            _auditPolicyInfo.ForeColor = Color.FromArgb(251, 191, 36);
+            _auditPolicyInfo.ForeColor = StatusWarning;
         }
         else
         {
@@ -307,8 +306,8 @@ internal sealed partial class MainForm : Form
             // Only "enabled" and "remediated" are shown green. Every other status, including
             // unknown ones, is shown red.
             _auditPolicyInfo.ForeColor = state.Status is "enabled" or "remediated"
-                ? Color.FromArgb(74, 222, 128)
-                : Color.FromArgb(248, 113, 113);
+                ? StatusNormal
+                : StatusCritical;
         }
         // Only the 80 most recent events are listed, newest first.
         _auditEvents.Text = events.Count == 0

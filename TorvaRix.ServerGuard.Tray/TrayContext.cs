@@ -241,8 +241,8 @@ internal sealed class TrayContext : ApplicationContext
                 if (MessageBox.Show(release.AppVersion + " 버전으로 업데이트할까요?\n\n" + release.ReleaseNotes,
                     "TorvaRix Server Guard 업데이트", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     return;
-            var install = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            var helper = Path.Combine(install, "TorvaRix.ServerGuard.Updater.exe");
+            var installDirectory = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            var helper = Path.Combine(installDirectory, "TorvaRix.ServerGuard.Updater.exe");
             // The updater is copied to a uniquely named temp file, so the running updater is not
             // one of the files in the install folder it is given.
             var tempUpdater = Path.Combine(Path.GetTempPath(), $"TorvaRix.ServerGuard.Updater-{Guid.NewGuid():N}.exe");
@@ -264,7 +264,7 @@ internal sealed class TrayContext : ApplicationContext
                     "--url", downloadUrl.ToString(), "--sha256", release.Sha256,
                     "--signature", release.Signature ?? string.Empty,
                     "--signing-key-id", release.SigningKeyId ?? string.Empty,
-                    "--install-directory", install
+                    "--install-directory", installDirectory
                 })
                     startInfo.ArgumentList.Add(argument);
                 // Declining the elevation prompt makes Process.Start throw, and the catch below

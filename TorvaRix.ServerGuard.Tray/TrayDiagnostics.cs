@@ -6,9 +6,9 @@ internal static class TrayDiagnostics
 {
     public static void Write(string operation, Exception? exception = null)
     {
-        var fallback = $"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}] {operation}" +
+        var message = $"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}] {operation}" +
             (exception is null ? string.Empty : $": {exception}");
-        ProductLogPaths.Append("tray", fallback, null);
+        ProductLogPaths.Append("tray", message, null);
     }
 }
 

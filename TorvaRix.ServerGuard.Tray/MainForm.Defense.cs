@@ -11,15 +11,15 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task RefreshDefenseAsync()
     {
-        var p = await ValidatedPolicyStore.LoadAsync();
-        var g = p?.Envelope.Policy;
+        var policyState = await ValidatedPolicyStore.LoadAsync();
+        var policy = policyState?.Envelope.Policy;
         var blocksPath = Path.Combine(ManagementRegistrationStore.DefaultDirectory, "temporary-blocks.json");
         var blocks = new List<TemporaryIpBlock>();
         // A missing or unparsable blocks file leaves the list empty instead of failing the
         // refresh.
         try { if (File.Exists(blocksPath)) blocks = System.Text.Json.JsonSerializer.Deserialize<List<TemporaryIpBlock>>(await File.ReadAllTextAsync(blocksPath)) ?? []; } catch {}
         // With no loaded policy the mode is shown as Enforce.
-        var effectiveMode = p?.EffectiveMode ?? EnforcementMode.Enforce;
+        var effectiveMode = policyState?.EffectiveMode ?? EnforcementMode.Enforce;
         var audit = await WindowsAuditPolicyStateStore.LoadAsync();
         var ransomware = await RansomwareProtectionStateStore.LoadAsync();
         var quarantine = await QuarantinedProcessStore.LoadAsync();
@@ -35,8 +35,8 @@ internal sealed partial class MainForm : Form
             $"현재 모드: {(effectiveMode == EnforcementMode.Enforce ? "방어 중 (Enforce)" : "감시 전용 (Audit)")}\n" +
             "감사 이벤트: Windows Security 4625\n" +
             $"Windows 감사정책: {auditText}\n" +
-            $"차단 기준: {g?.AuditFailureThreshold ?? 10}회 / {g?.AuditFailureWindowMinutes ?? 5}분\n" +
-            $"단계형 차단: 1차 {g?.TemporaryBlockHours ?? 24}시간 · 2차 7일 · 3차 영구\n" +
+            $"차단 기준: {policy?.AuditFailureThreshold ?? 10}회 / {policy?.AuditFailureWindowMinutes ?? 5}분\n" +
+            $"단계형 차단: 1차 {policy?.TemporaryBlockHours ?? 24}시간 · 2차 7일 · 3차 영구\n" +
             $"랜섬웨어 방어: {ransomware?.Status ?? "초기화 대기"}\n" +
             $"보호 폴더: {(ransomware?.ProtectedFolders.Count > 0 ? string.Join(", ", ransomware.ProtectedFolders) : "미지정")}\n" +
             $"최근 탐지: {ransomware?.LastDetectionAt?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") ?? "없음"}\n" +
@@ -44,6 +44,6 @@ internal sealed partial class MainForm : Form
             string.Join("\n", quarantine.Where(x => x.Active).Take(4).Select(x => $"  · {Path.GetFileName(x.ProcessPath)} · {x.Sha256[..Math.Min(12, x.Sha256.Length)]}…")) +
             "\n안전 제외: 사설망 · 로컬 IP · 허용 관리 IP/CIDR\n\n" + blockList;
         // Green for Enforce, amber for Audit, matching the mode line.
-        _defenseInfo.ForeColor = effectiveMode == EnforcementMode.Enforce ? Color.FromArgb(74,222,128) : Color.FromArgb(251,191,36);
+        _defenseInfo.ForeColor = effectiveMode == EnforcementMode.Enforce ? StatusNormal : StatusWarning;
     }
 }
