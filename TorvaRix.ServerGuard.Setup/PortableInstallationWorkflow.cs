@@ -134,7 +134,7 @@ internal static class PortableInstallationWorkflow
         {
             await ProtectStateDirectoryAsync(stateDirectory, cancellationToken);
         }
-        await GrantInteractiveUsersModifyAsync(logDirectory, cancellationToken);
+        await GrantUsersModifyAsync(logDirectory, cancellationToken);
         var agentPath = Path.Combine(install, AgentRelativePath);
         // sc.exe query exits with 0 when the service exists and 1060 when it does not, which picks
         // config or create. Any other exit code aborts setup through the default branch.
@@ -536,10 +536,10 @@ internal static class PortableInstallationWorkflow
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(registration));
-            var mode = document.RootElement.TryGetProperty("RegistrationMode", out var camel)
-                ? camel.GetString()
-                : document.RootElement.TryGetProperty("registrationMode", out var snake)
-                    ? snake.GetString()
+            var mode = document.RootElement.TryGetProperty("RegistrationMode", out var pascal)
+                ? pascal.GetString()
+                : document.RootElement.TryGetProperty("registrationMode", out var camel)
+                    ? camel.GetString()
                     : null;
             if (string.Equals(mode, "portable-monitor", StringComparison.OrdinalIgnoreCase))
             {
@@ -627,7 +627,7 @@ internal static class PortableInstallationWorkflow
     /// (OI)(CI)M grants Users modify on the folder and on everything created under it, with
     /// inheritance enabled, so processes of ordinary users can write logs.
     /// </summary>
-    private static async Task GrantInteractiveUsersModifyAsync(string directory, CancellationToken cancellationToken)
+    private static async Task GrantUsersModifyAsync(string directory, CancellationToken cancellationToken)
     {
         // S-1-5-32-545 = Users.
         await RunRequiredAsync(

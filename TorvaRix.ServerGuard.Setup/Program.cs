@@ -5,8 +5,8 @@ namespace TorvaRix.ServerGuard.Setup;
 
 /// <summary>
 /// Setup is shipped under several names (Setup, Uninstall, Portable.Setup, Portable.Uninstall).
-/// Every program that starts a copy passes the switch of the job it wants, so the switches alone
-/// choose the job. With no switch and no bundled setup-policy.json the installer window opens; any
+/// Every program that starts a copy passes the switch of the task it wants, so the switches alone
+/// choose the task. With no switch and no bundled setup-policy.json the installer window opens; any
 /// other arguments are the unattended install's.
 /// </summary>
 internal static class Program

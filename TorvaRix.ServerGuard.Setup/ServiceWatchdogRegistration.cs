@@ -61,12 +61,12 @@ internal static class ServiceWatchdogRegistration
     /// The watchdog task's run: a stopped service is started unless a maintenance stop for it is
     /// still in force. An expired stop is cleared, so the service comes back when it ends.
     /// </summary>
-    public static async Task RunAsync(string serviceName, string stateDirectory, DateTimeOffset now, CancellationToken cancellationToken)
+    public static async Task RunAsync(string serviceName, string setupDirectory, DateTimeOffset now, CancellationToken cancellationToken)
     {
-        if (ServiceMaintenanceStop.Load(stateDirectory, serviceName) is { } stop)
+        if (ServiceMaintenanceStop.Load(setupDirectory, serviceName) is { } stop)
         {
             if (stop.Until > now) return;
-            ServiceMaintenanceStop.Clear(stateDirectory, serviceName);
+            ServiceMaintenanceStop.Clear(setupDirectory, serviceName);
         }
         var stopped = await PortableInstallationWorkflow.RunAsync("sc.exe", ["query", serviceName], cancellationToken,
             output => output.Contains("STOPPED", StringComparison.OrdinalIgnoreCase)) == 0;
@@ -82,24 +82,24 @@ internal static class ServiceWatchdogRegistration
 /// </summary>
 internal sealed record ServiceMaintenanceStop(string ServiceName, DateTimeOffset Until)
 {
-    private static string PathFor(string stateDirectory, string serviceName)
-        => Path.Combine(stateDirectory, $"{serviceName}.maintenance-stop.json");
+    private static string PathFor(string setupDirectory, string serviceName)
+        => Path.Combine(setupDirectory, $"{serviceName}.maintenance-stop.json");
 
-    public static ServiceMaintenanceStop? Load(string stateDirectory, string serviceName)
+    public static ServiceMaintenanceStop? Load(string setupDirectory, string serviceName)
     {
-        var path = PathFor(stateDirectory, serviceName);
+        var path = PathFor(setupDirectory, serviceName);
         try { return File.Exists(path) ? JsonSerializer.Deserialize<ServiceMaintenanceStop>(File.ReadAllText(path)) : null; }
         // An unreadable stop must not keep the service down forever.
         catch (JsonException) { return null; }
     }
 
-    public static void Save(string stateDirectory, ServiceMaintenanceStop stop)
+    public static void Save(string setupDirectory, ServiceMaintenanceStop stop)
     {
-        var path = PathFor(stateDirectory, stop.ServiceName);
+        var path = PathFor(setupDirectory, stop.ServiceName);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(stop));
         File.Move(temporary, path, overwrite: true);
     }
 
-    public static void Clear(string stateDirectory, string serviceName) => File.Delete(PathFor(stateDirectory, serviceName));
+    public static void Clear(string setupDirectory, string serviceName) => File.Delete(PathFor(setupDirectory, serviceName));
 }

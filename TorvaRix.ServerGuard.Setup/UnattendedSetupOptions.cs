@@ -18,7 +18,7 @@ internal sealed record UnattendedSetupOptions(
         var policyPath = Value(args, "--setup-policy");
         if (string.IsNullOrWhiteSpace(policyPath))
         {
-            var bundledPolicy = Path.Combine(AppContext.BaseDirectory, "setup-policy.json");
+            var bundledPolicy = Path.Combine(AppContext.BaseDirectory, SetupPolicy.AutomaticFileName);
             // A setup-policy.json beside the executable is used only when no --setup-policy value
             // is given.
             if (File.Exists(bundledPolicy)) policyPath = bundledPolicy;
