@@ -35,9 +35,9 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
         }
 
         string? installDirectory = null, work = null, backup = null;
-        var replaced = new List<string>();
-        var automatic = false;
-        var completed = false;
+        var added = new List<string>();
+        var stopped = false;
+        var filesChanged = false;
         try
         {
             var url = Required(args, "--url");
@@ -79,7 +79,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
             // Set just before the service is stopped. The catch block only restores files and
             // restarts the service when this is true, so a failure during download, hashing,
             // signature checking or extraction leaves the running install untouched.
-            automatic = true;
+            stopped = true;
             // The exit code of sc stop is ignored. The process wait below is what enforces the
             // stop, and it throws into rollback on timeout.
             await Run("sc.exe", ["stop", ServiceName]);
@@ -103,11 +103,11 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
                 // is new to the install is recorded instead, so rollback can delete it rather than
                 // restore it.
                 if (File.Exists(target)) File.Copy(target, Path.Combine(backup, name), true);
-                else replaced.Add(target);
+                else added.Add(target);
                 File.Copy(source, target, true);
                 // Set after the first overwrite. In the catch block it only chooses between the
                 // "restored previous version" and "restarted service" messages.
-                completed = true;
+                filesChanged = true;
             }
 
             progress.Report(new UpdateProgress(97, "보호 서비스 시작 중", "새 Agent 서비스를 시작하고 있습니다."));
@@ -139,7 +139,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
         {
             var restore = "";
             progress.Report(new UpdateProgress(null, "업데이트 복구 중", "기존 보호 서비스를 복구하고 있습니다."));
-            if (automatic && installDirectory != null && backup != null && Directory.Exists(backup))
+            if (stopped && installDirectory != null && backup != null && Directory.Exists(backup))
             {
                 try
                 {
@@ -151,14 +151,14 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
                         File.Copy(source, Path.Combine(installDirectory, Path.GetFileName(source)), true);
                     }
 
-                    foreach (var added in replaced)
+                    foreach (var file in added)
                     {
-                        if (File.Exists(added)) File.Delete(added);
+                        if (File.Exists(file)) File.Delete(file);
                     }
 
                     await Run("sc.exe", ["start", ServiceName]);
                     StartTray(Path.Combine(installDirectory, "TorvaRix.ServerGuard.Tray.exe"));
-                    restore = completed
+                    restore = filesChanged
                         ? "\n\n이전 버전으로 복원했습니다."
                         : "\n\nAgent 서비스를 다시 시작했습니다.";
                 }
@@ -317,7 +317,7 @@ namespace TorvaRix.ServerGuard.Updater; internal static class Program
         HttpClient http, Uri url, string destination,
         CancellationToken ct = default, IProgress<UpdateProgress>? progress = null)
     {
-        var workDirectory = Path.GetDirectoryName(destination)
+        _ = Path.GetDirectoryName(destination)
             ?? throw new ArgumentException("다운로드 대상 폴더를 확인할 수 없습니다.", nameof(destination));
 
         Exception? last = null;
