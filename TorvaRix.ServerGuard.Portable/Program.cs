@@ -54,7 +54,7 @@ internal static class Program
                     throw new FileNotFoundException("포터블 필수 파일이 없습니다. 압축을 모두 푼 다음 실행해 주세요.");
                 }
 
-                var setupPath = Path.Combine(root, "TorvaRix.ServerGuard.Portable.Setup.exe");
+                var setupPath = Path.Combine(root, PortableProductRegistration.SetupFileName);
                 // The order of checks matters. An existing portable service is handled before the
                 // managed-service conflict check, so a portable install never reaches that error.
                 if (ServiceExists(PortableServiceName))
@@ -112,7 +112,7 @@ internal static class Program
                 // This is standalone mode. It runs until the tray exits, and the finally block
                 // then stops both processes.
                 agent = StartAgent(agentPath, runtime, stateDirectory, root);
-                var lastSuccessfulAgent = DateTimeOffset.UtcNow;
+                var lastAgentStart = DateTimeOffset.UtcNow;
                 tray = StartTray(trayPath, runtime, stateDirectory);
                 // Every second, the agent is restarted if it has exited. It is also restarted if
                 // the state file is stale after a 5-minute grace period from its last start, which
@@ -120,7 +120,7 @@ internal static class Program
                 while (!tray.WaitForExit(1000))
                 {
                     if (agent.HasExited ||
-                        (DateTimeOffset.UtcNow - lastSuccessfulAgent > TimeSpan.FromMinutes(5) &&
+                        (DateTimeOffset.UtcNow - lastAgentStart > TimeSpan.FromMinutes(5) &&
                          IsRuntimeStateStale(stateDirectory, DateTimeOffset.UtcNow)))
                     {
                         WriteLog(root, $"Agent 응답이 중단되어 자동 재시작합니다. ExitCode={(agent.HasExited ? agent.ExitCode : -1)}");
@@ -130,7 +130,7 @@ internal static class Program
                         agent.Dispose();
                         Thread.Sleep(3000);
                         agent = StartAgent(agentPath, runtime, stateDirectory, root);
-                        lastSuccessfulAgent = DateTimeOffset.UtcNow;
+                        lastAgentStart = DateTimeOffset.UtcNow;
                     }
                 }
             }
